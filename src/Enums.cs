@@ -38,11 +38,12 @@ namespace OCSConnector
 		ApplicationPoolRemoved = 2,
 	}
 
-	internal enum subType
+	/// <summary>
+	/// Error code of the send-message handler's exception replies; the other handlers use 2 for
+	/// the same InvalidConversationException.
+	/// </summary>
+	internal enum TargetThread
 	{
-		LCS_2005 = 1,
-		OCS_2007_R1 = 2,
-		OCS_2007_R2 = 3,
-		MS_LYNC_2010 = 4,
+		MAIN = 2,
 	}
 }

@@ -17,6 +17,19 @@ namespace OCSConnector
     }
 
     /// <summary>
+    /// Base of every request parameter and reply payload of the RTC pipe: the user and the request
+    /// number that a reply or event is matched by.
+    /// </summary>
+    [DataContract()]
+    internal class JsonRtcPayload_Base
+    {
+        [DataMember()]
+        public string sipUri { get; set; }
+        [DataMember()]
+        public int reqId { get; set; }
+    }
+
+    /// <summary>
     /// Success reply with no fields of its own, carrying only the address and request number for
     /// matching.
     /// </summary>

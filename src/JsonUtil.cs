@@ -9,7 +9,7 @@ namespace OCSConnector
     /**
     * Collection of some static utility functions used for Json serializing/deserializing
     */
-    class JsonUtil
+    static class JsonUtil
     {
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace OCSConnector
         /// The returned text is decoded by StreamReader's default encoding detection from the UTF-8
         /// bytes the serializer writes.
         /// </summary>
-        internal static String serializeToJsonString(Object obj)
+        internal static String serializeToJsonString(this Object obj)
         {
             MemoryStream stream1 = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(obj.GetType());

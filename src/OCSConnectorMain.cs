@@ -27,6 +27,23 @@ namespace OCSConnector
         public const Int32 DEBUG_LEVEL = 4;
         public const Int32 DETAIL_LEVEL = 5;
         public const Int32 DEVELOPER_DEBUG_LEVEL = 6;
+        // The same levels under the names other callers use.
+        public const Int32 DEBUG = DEBUG_LEVEL;
+        public const Int32 DEV = DEVELOPER_DEBUG_LEVEL;
+        public const Int32 LOG_INFO = INFO_LEVEL;
+        public const Int32 LOG_DEBUG = DEBUG_LEVEL;
+        public const Int32 LOG_DEV = DEVELOPER_DEBUG_LEVEL;
+
+        /// <summary>
+        /// Levels used by the login handler: Quiet for warnings, Debug_plus as a verbose level.
+        /// </summary>
+        internal static class Priority
+        {
+            public const Int32 Quiet = WARNING_LEVEL;
+            public const Int32 Debug_plus = VERBOSE_HIGH;
+            public const Int32 Debug = DEBUG_LEVEL;
+            public const Int32 Verbose = DEVELOPER_DEBUG_LEVEL;
+        }
 
         // Verbose Levels.
         public const Int32 VERBOSE_NONE = 0;
@@ -292,6 +309,15 @@ namespace OCSConnector
         #endregion
     }
 
+    /// <summary>
+    /// Logging levels under the names the contact and group handler uses.
+    /// </summary>
+    internal static class LogLevel
+    {
+        public const Int32 debug = Logger.DEBUG_LEVEL;
+        public const Int32 devDebug = Logger.DEVELOPER_DEBUG_LEVEL;
+    }
+
     internal class UcmaProxy
     {
         #region StartupConfigStatus
@@ -414,6 +440,13 @@ namespace OCSConnector
         internal static Boolean property_terminateSubscriptionsOnLogout = false;
 
         internal static Int32 property_ocsStatisticsInterval = 600000;
+
+        // Nothing sets these; the configuration request has no keys for them.
+        internal static String property_imdisplayname = null;
+        internal static Boolean property_resourceForestEnabled = false;
+        internal static String[] property_userForestDomainsList = null;
+        internal static String[] property_userForestUserList = null;
+        internal static String[] property_userForestPasswordList = null;
 
         static AutoResetEvent initializeOcsConnectivityAttemptCompletedEvent;
         AutoResetEvent shutdownEvent;
@@ -795,6 +828,8 @@ namespace OCSConnector
             processCommandFromBBCS = cmd;
             processCommandEvent.Set();
         }
+
+        public void setCommandFromJALREZO(Command cmd) { setCommandFromBBCS(cmd); }
 
         private bool executeProcessCommand(Command cmd)
         {

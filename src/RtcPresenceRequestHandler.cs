@@ -20,6 +20,7 @@ namespace OCSConnector
         internal static String _activityXml = "<activity><custom LCID=\"1033\">{0}</custom></activity>";
         internal static String _machineStateXml = "<state xmlns=\"http://schemas.microsoft.com/2006/09/sip/state\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"  manual=\"false\" xsi:type=\"machineState\"><availability>{0}</availability>{1}</state>";
         internal static String _locationXml = "<endpointLocation>{0}</endpointLocation>";
+        internal static String _deviceXML = "<device xmlns=\"http://schemas.microsoft.com/2006/09/sip/device\" endpointId=\"{0}\"><capabilities preferred=\"false\" uri=\"{1}\"><text capture=\"true\" render=\"true\" publish=\"false\"/></capabilities></device>";
         internal static String _noteXml = "<note xmlns=\"http://schemas.microsoft.com/2006/09/sip/note\"><body type=\"personal\">{0}</body></note>";
 
         /**
