@@ -127,6 +127,7 @@ namespace OCSConnector
         /**
          * Cleanup stream and thread
          */
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]  // the manager's Stop and the listener's finally may close at once
         internal void close()
         {
             // Cleared first so a loop that is still running stops at its next check.

@@ -58,6 +58,7 @@ static class ParentStandIn
 
     static void ReadCommands()
     {
+        WaitForProgram(null);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -96,7 +97,7 @@ static class ParentStandIn
                     if (s == null) return null;
                     pipes[pipe] = Tuple.Create((Stream)s, new StreamReader(s, Utf8), new StreamWriter(s, Utf8) { AutoFlush = true, NewLine = "\n" });
                     // After a restart the old event pipe may stay open but silent: make the event reader reconnect too.
-                    if (attempt > 0 && pipe == 0 && eventsBefore != null) eventsBefore.Dispose();
+                    if (attempt > 0 && pipe == 0 && eventsBefore != null) { eventsBefore.Dispose(); WaitForProgram(eventsBefore); }
                 }
                 pipes[pipe].Item3.WriteLine(request);
                 string reply = pipes[pipe].Item2.ReadLine();
@@ -108,6 +109,14 @@ static class ParentStandIn
             Say("pipe: " + PipeName(pipe) + " closed, reconnecting");
         }
         return null;
+    }
+
+    // Like the real parent, which waits for the program's "8", requests wait until the program is up: it offers the
+    // event pipe last and prints 8 about a second later. Waits for a new event connection, then for that second.
+    static void WaitForProgram(Stream before)
+    {
+        while ((eventStream == null || eventStream == before) && !child.HasExited) Thread.Sleep(100);
+        Thread.Sleep(1500);
     }
 
     // Retries until the pipe exists (for ConnectSeconds, or as long as the child runs if forever); null if it never did.
