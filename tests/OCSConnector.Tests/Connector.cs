@@ -124,6 +124,17 @@ namespace OCSConnector.Tests
             return WaitEvent("endpointEstablished", "sip:" + user + "@example.com", e => (int)e["reqId"] == reqId);
         }
 
+        /// <summary>An IM call from one user to another that the callee accepts: both conversation ids.</summary>
+        internal string[] Call(string from, string to, string message)
+        {
+            string caller = (string)Rtc("sendMessage", new { sipUri = from, reqId = 50, recipients = new[] { to }, conversationId = (string)null, message })["conversationId"];
+            string callee = (string)WaitEvent("callReceived", to)["conversationId"];
+            Rtc("acceptImCall", new { sipUri = to, reqId = 51, conversationId = callee, autoAccept = false });
+            WaitEvent("callState", from, e => (string)e["conversationId"] == caller && (string)e["state"] == "ESTABLISHED");
+            WaitEvent("messageReceived", to, e => (string)e["conversationId"] == callee);
+            return new[] { caller, callee };
+        }
+
         internal List<Json> Events(string name, string sipUri = null)
         {
             lock (events) return events.Where(e => (string)e["eventName"] == name && (sipUri == null || (string)e["sipUri"] == sipUri)).ToList();
