@@ -94,9 +94,7 @@ namespace Microsoft.Rtc.Collaboration
 
     public class InstantMessagingFlowConfigurationRequestedEventArgs : EventArgs
     {
-        internal InstantMessagingFlowConfigurationRequestedEventArgs(InstantMessagingFlow flow) { Flow = flow; }
-
-        public InstantMessagingFlow Flow { get; private set; }
+        internal InstantMessagingFlowConfigurationRequestedEventArgs() { }
     }
 
     public class MediaFlowStateChangedEventArgs : EventArgs
@@ -193,7 +191,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public string Id { get; private set; }
         public LocalEndpoint Endpoint { get; private set; }
-        public ConversationSettings Settings { get; private set; }
+        internal ConversationSettings Settings { get; private set; }
         public ConversationParticipant LocalParticipant { get; private set; }
         public ConversationState State { get; internal set; }
         public ConferenceSession ConferenceSession { get; private set; }
@@ -498,7 +496,7 @@ namespace Microsoft.Rtc.Collaboration
         private void Connect()
         {
             Flow = new InstantMessagingFlow(this);
-            Dispatcher.Raise(() => InstantMessagingFlowConfigurationRequested, this, new InstantMessagingFlowConfigurationRequestedEventArgs(Flow));
+            Dispatcher.Raise(() => InstantMessagingFlowConfigurationRequested, this, new InstantMessagingFlowConfigurationRequestedEventArgs());
             Flow.SetState(MediaFlowState.Active);
             SetState(CallState.Established);
         }

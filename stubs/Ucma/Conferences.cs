@@ -47,12 +47,10 @@ namespace Microsoft.Rtc.Collaboration.ConferenceManagement
         internal Conference(string conferenceUri, ConferenceScheduleInformation information)
         {
             ConferenceUri = conferenceUri;
-            AdmissionPolicy = information.AdmissionPolicy;
             foreach (ConferenceMcuInformation mcu in information.Mcus) MediaTypes.Add(mcu.McuType == "chat" ? "message" : mcu.McuType);
         }
 
         public string ConferenceUri { get; private set; }
-        public ConferenceAdmissionPolicy AdmissionPolicy { get; private set; }
     }
 
     public class ConferenceServices

@@ -13,7 +13,6 @@ namespace Microsoft.Rtc.Collaboration.ContactsGroups
         internal Contact(string uri) { Uri = uri; }
 
         public string Uri { get; private set; }
-        public string Name { get; set; }
         public bool IsSubscribed { get; set; }
         public string ContactExtension { get; set; }
         public int[] GroupIds { get; set; }
@@ -21,7 +20,6 @@ namespace Microsoft.Rtc.Collaboration.ContactsGroups
         internal Contact Copy()
         {
             Contact copy = new Contact(Uri);
-            copy.Name = Name;
             copy.IsSubscribed = IsSubscribed;
             copy.ContactExtension = ContactExtension;
             copy.GroupIds = (int[])GroupIds.Clone();
@@ -123,7 +121,6 @@ namespace Microsoft.Rtc.Collaboration.ContactsGroups
                 if (list.Find(contactUri) != null) throw new PublishSubscribeException(contactUri + " is already a contact");
                 list.CheckGroups(groupIds);
                 Contact contact = new Contact(contactUri);
-                contact.Name = name;
                 contact.IsSubscribed = isSubscribed;
                 contact.ContactExtension = contactExtension ?? "";
                 contact.GroupIds = groupIds == null ? new int[0] : (int[])groupIds.Clone();
@@ -148,7 +145,6 @@ namespace Microsoft.Rtc.Collaboration.ContactsGroups
             {
                 Contact stored = list.Get(contact.Uri);
                 list.CheckGroups(contact.GroupIds);
-                stored.Name = contact.Name;
                 stored.IsSubscribed = contact.IsSubscribed;
                 stored.ContactExtension = contact.ContactExtension ?? "";
                 stored.GroupIds = contact.GroupIds == null ? new int[0] : (int[])contact.GroupIds.Clone();

@@ -15,16 +15,9 @@ namespace Microsoft.Rtc.Collaboration
 
     public class LocalEndpointStateChangedEventArgs : EventArgs
     {
-        internal LocalEndpointStateChangedEventArgs(LocalEndpointState previousState, LocalEndpointState state, string reason)
-        {
-            PreviousState = previousState;
-            State = state;
-            Reason = reason;
-        }
+        internal LocalEndpointStateChangedEventArgs(LocalEndpointState state) { State = state; }
 
-        public LocalEndpointState PreviousState { get; private set; }
         public LocalEndpointState State { get; private set; }
-        public string Reason { get; private set; }
     }
 
     public class UserEndpointSettings
@@ -54,10 +47,10 @@ namespace Microsoft.Rtc.Collaboration
             RemotePresence = new RemotePresence(this);
         }
 
-        public CollaborationPlatform Platform { get; private set; }
+        internal CollaborationPlatform Platform { get; private set; }
         public string OwnerUri { get; private set; }
         public string OwnerDisplayName { get; internal set; }
-        public LocalEndpointState State { get; private set; }
+        internal LocalEndpointState State { get; private set; }
         public RemotePresence RemotePresence { get; private set; }
 
         public event EventHandler<LocalEndpointStateChangedEventArgs> StateChanged;
@@ -81,11 +74,10 @@ namespace Microsoft.Rtc.Collaboration
             if (State != LocalEndpointState.Established) throw new InvalidOperationException("The endpoint " + OwnerUri + " is not established");
         }
 
-        internal void SetState(LocalEndpointState state, string reason)
+        internal void SetState(LocalEndpointState state)
         {
-            LocalEndpointState previous = State;
             State = state;
-            Dispatcher.Raise(() => StateChanged, this, new LocalEndpointStateChangedEventArgs(previous, state, reason));
+            Dispatcher.Raise(() => StateChanged, this, new LocalEndpointStateChangedEventArgs(state));
         }
 
         internal abstract void Terminate(string reason);
@@ -106,7 +98,7 @@ namespace Microsoft.Rtc.Collaboration
             ConferenceServices = new ConferenceServices(this);
         }
 
-        public UserEndpointSettings Settings { get; private set; }
+        internal UserEndpointSettings Settings { get; private set; }
         public SipEndpoint InnerEndpoint { get; private set; }
         public LocalOwnerPresence LocalOwnerPresence { get; private set; }
         public ContactGroupServices ContactGroupServices { get; private set; }
@@ -141,7 +133,7 @@ namespace Microsoft.Rtc.Collaboration
             {
                 if (State != LocalEndpointState.Idle) throw new InvalidOperationException("The endpoint " + OwnerUri + " has already been established");
                 if (!Platform.IsStarted) throw new InvalidOperationException("The platform has not been started");
-                SetState(LocalEndpointState.Establishing, null);
+                SetState(LocalEndpointState.Establishing);
                 InnerEndpoint.SetRegistrationState(RegistrationState.Registering, null);
                 Platform.ConnectionManager.GetPool(Settings.ServerFqdn, Settings.ServerPort);
                 Sequence = Server.NextId();
@@ -149,7 +141,7 @@ namespace Microsoft.Rtc.Collaboration
                 Server.Register(this);
                 Platform.Add(this);
                 InnerEndpoint.SetRegistrationState(RegistrationState.Registered, "Registered");
-                SetState(LocalEndpointState.Established, null);
+                SetState(LocalEndpointState.Established);
                 int seconds = Server.RegistrationSeconds;
                 if (seconds > 0)
                 {
@@ -165,7 +157,7 @@ namespace Microsoft.Rtc.Collaboration
         {
             if (State == LocalEndpointState.Terminating || State == LocalEndpointState.Terminated) return;
             bool registered = State == LocalEndpointState.Established;
-            SetState(LocalEndpointState.Terminating, reason);
+            SetState(LocalEndpointState.Terminating);
             foreach (Conversation conversation in Conversations.ToArray()) conversation.Terminate();
             LocalOwnerPresence.BeginUnsubscribe(null, null);
             ContactGroupServices.BeginUnsubscribe(null, null);
@@ -177,7 +169,7 @@ namespace Microsoft.Rtc.Collaboration
             }
             Platform.Remove(this);
             if (registrationExpiry != null) registrationExpiry.Dispose();
-            SetState(LocalEndpointState.Terminated, reason);
+            SetState(LocalEndpointState.Terminated);
         }
     }
 }

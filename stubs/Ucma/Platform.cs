@@ -19,24 +19,13 @@ namespace Microsoft.Rtc.Collaboration
     public class ServerPlatformSettings
     {
         public ServerPlatformSettings(string applicationUserAgent, string localhost, int port, string gruu, X509Certificate2 certificate)
-            : this(applicationUserAgent, localhost, port, gruu)
         {
             Certificate = certificate;
         }
 
-        public ServerPlatformSettings(string applicationUserAgent, string localhost, int port, string gruu)
-        {
-            ApplicationUserAgent = applicationUserAgent;
-            Localhost = localhost;
-            Port = port;
-            Gruu = gruu;
-        }
+        public ServerPlatformSettings(string applicationUserAgent, string localhost, int port, string gruu) { }
 
-        public string ApplicationUserAgent { get; private set; }
-        public string Localhost { get; private set; }
-        public int Port { get; private set; }
-        public string Gruu { get; private set; }
-        public X509Certificate2 Certificate { get; private set; }
+        internal X509Certificate2 Certificate { get; private set; }
         public bool DefaultAudioVideoProviderEnabled { get; set; }
     }
 
@@ -101,13 +90,11 @@ namespace Microsoft.Rtc.Collaboration
             {
                 throw new TlsFailureException("The certificate " + settings.Certificate.Subject + " has no private key", 1, "NoPrivateKey");
             }
-            Settings = settings;
             ConnectionManager = settings.Certificate != null
                 ? (RealTimeServerConnectionManager)new RealTimeServerTlsConnectionManager()
                 : new RealTimeServerTcpConnectionManager();
         }
 
-        public ServerPlatformSettings Settings { get; private set; }
         public RealTimeServerConnectionManager ConnectionManager { get; private set; }
         internal bool IsStarted { get; private set; }
 

@@ -189,16 +189,12 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
     public class RemotePresentitySubscriptionTarget
     {
-        public RemotePresentitySubscriptionTarget(string uri) : this(uri, null) { }
+        public RemotePresentitySubscriptionTarget(string uri) { Uri = uri; }
 
-        public RemotePresentitySubscriptionTarget(string uri, string endpointId)
-        {
-            Uri = uri;
-            EndpointId = endpointId;
-        }
+        /// <param name="endpointId">the endpoint to watch; the server watches the whole user</param>
+        public RemotePresentitySubscriptionTarget(string uri, string endpointId) : this(uri) { }
 
         public string Uri { get; private set; }
-        public string EndpointId { get; private set; }
     }
 
     /// <summary>The owner's own presence: its subscription, publication, containers and watchers.</summary>

@@ -70,13 +70,11 @@ namespace Microsoft.Rtc.Signaling
         public string Uuid { get; private set; }
         public string Id { get; private set; }
         public bool IsEndpointThrottled { get; set; }
-        public RegistrationState RegistrationState { get; private set; }
 
         public event EventHandler<RegistrationStateChangedEventArgs> RegistrationStateChanged;
 
         internal void SetRegistrationState(RegistrationState state, string reason)
         {
-            RegistrationState = state;
             Microsoft.Rtc.Collaboration.Dispatcher.Raise(() => RegistrationStateChanged, this, new RegistrationStateChangedEventArgs(state, reason));
         }
     }
