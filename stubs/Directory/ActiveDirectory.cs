@@ -10,10 +10,7 @@ namespace System.DirectoryServices.ActiveDirectory
     public enum DirectoryContextType
     {
         Domain = 0,
-        Forest = 1,
-        DirectoryServer = 2,
-        ConfigurationSet = 3,
-        ApplicationPartition = 4
+        Forest = 1
     }
 
     public class DirectoryContext

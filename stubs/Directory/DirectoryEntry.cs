@@ -133,15 +133,5 @@ namespace System.DirectoryServices
                     values.Add(value);
             }
         }
-
-        public int Count
-        {
-            get { return values.Count; }
-        }
-
-        public object this[int index]
-        {
-            get { return values[index]; }
-        }
     }
 }

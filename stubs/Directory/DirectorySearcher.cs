@@ -8,15 +8,9 @@ namespace System.DirectoryServices
 {
     public class DirectorySearcher
     {
-        private const string DefaultFilter = "(objectClass=*)";
         private readonly DirectoryEntry searchRoot;
-        private string filter = DefaultFilter;
 
         // Without a search root the computer's domain is searched.
-        public DirectorySearcher()
-        {
-        }
-
         public DirectorySearcher(string filter)
         {
             Filter = filter;
@@ -27,11 +21,7 @@ namespace System.DirectoryServices
             this.searchRoot = searchRoot;
         }
 
-        public string Filter
-        {
-            get { return filter; }
-            set { filter = string.IsNullOrEmpty(value) ? DefaultFilter : value; }
-        }
+        public string Filter { get; set; }
 
         public SearchResult FindOne()
         {
@@ -46,7 +36,7 @@ namespace System.DirectoryServices
 
         private List<SearchResult> Find(int limit)
         {
-            var match = LdapFilter.Parse(filter);
+            var match = LdapFilter.Parse(Filter);
             string baseDn = searchRoot != null ? searchRoot.Dn : Domain.GetComputerDomain().Dn;
             return DirectoryStore.Search(baseDn, match, limit).ConvertAll(e => new SearchResult(e));
         }
@@ -108,11 +98,6 @@ namespace System.DirectoryServices
             this.values = values;
         }
 
-        public int Count
-        {
-            get { return values.Count; }
-        }
-
         public object this[int index]
         {
             get { return values[index]; }
@@ -131,11 +116,6 @@ namespace System.DirectoryServices
         public int Count
         {
             get { return results.Count; }
-        }
-
-        public SearchResult this[int index]
-        {
-            get { return results[index]; }
         }
 
         public IEnumerator GetEnumerator()

@@ -1,7 +1,6 @@
 // Stand-in for Active Directory (System.DirectoryServices): the in-memory directory behind
 // the stand-in types. It is loaded from stubs/directory.ldif (found next to this assembly);
 // changes are kept for the life of the process, the file is never rewritten.
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -197,8 +196,9 @@ namespace System.DirectoryServices
         }
     }
 
-    // RFC 4515 filters: &, |, !, equality and presence; a filter without outer parentheses
-    // is accepted as DirectorySearcher does. Names and values compare case-insensitively.
+    // RFC 4515 filters with & and equality, the forms the program builds; a filter without
+    // outer parentheses is accepted as DirectorySearcher does. Names and values compare
+    // case-insensitively.
     internal sealed class LdapFilter
     {
         private readonly string text;
@@ -235,8 +235,7 @@ namespace System.DirectoryServices
         {
             Expect('(');
             Predicate<Dictionary<string, List<object>>> result;
-            char op = text[pos];
-            if (op == '&' || op == '|')
+            if (text[pos] == '&')
             {
                 pos++;
                 var list = new List<Predicate<Dictionary<string, List<object>>>>();
@@ -244,16 +243,7 @@ namespace System.DirectoryServices
                     list.Add(ParseFilter());
                 if (list.Count == 0)
                     throw new FormatException();
-                if (op == '&')
-                    result = a => list.TrueForAll(p => p(a));
-                else
-                    result = a => list.Exists(p => p(a));
-            }
-            else if (op == '!')
-            {
-                pos++;
-                var inner = ParseFilter();
-                result = a => !inner(a);
+                result = a => list.TrueForAll(p => p(a));
             }
             else
             {
@@ -274,13 +264,10 @@ namespace System.DirectoryServices
                 throw new FormatException(); // approximate, ordering and extensible matches are not supported
             string name = item.Substring(0, eq);
             string value = item.Substring(eq + 1);
-            if (value == "*")
-                return a => a.ContainsKey(name) && a[name].Count > 0;
             if (value.IndexOf('*') >= 0)
-                throw new FormatException(); // substring matches are not supported
-            byte[] raw = Unescape(value);
-            string decoded = Encoding.UTF8.GetString(raw);
-            return a => a.ContainsKey(name) && a[name].Exists(v => Matches(v, decoded, raw));
+                throw new FormatException(); // presence and substring matches are not supported
+            string decoded = Encoding.UTF8.GetString(Unescape(value));
+            return a => a.ContainsKey(name) && a[name].Exists(v => Matches(v, decoded));
         }
 
         // \XX escapes become bytes; the whole value is UTF-8.
@@ -304,24 +291,20 @@ namespace System.DirectoryServices
             return bytes.ToArray();
         }
 
-        // A binary SID matches its string form (S-1-5-...); other binary values match byte for byte.
-        private static bool Matches(object stored, string decoded, byte[] raw)
+        // A binary value (a SID) matches its string form S-1-5-...
+        private static bool Matches(object stored, string decoded)
         {
             byte[] bytes = stored as byte[];
             if (bytes == null)
                 return string.Equals(stored.ToString(), decoded, StringComparison.OrdinalIgnoreCase);
-            if (decoded.StartsWith("S-", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                try
-                {
-                    return new SecurityIdentifier(bytes, 0).Value.Equals(decoded, StringComparison.OrdinalIgnoreCase);
-                }
-                catch (ArgumentException)
-                {
-                    return false;
-                }
+                return new SecurityIdentifier(bytes, 0).Value.Equals(decoded, StringComparison.OrdinalIgnoreCase);
             }
-            return ((IStructuralEquatable)bytes).Equals(raw, EqualityComparer<byte>.Default);
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
     }
 }

@@ -8,12 +8,8 @@
 //   "reply: <line>". Events from OCSConnectorEventPipe1 are printed as "event: <line>". Pipes are (re)connected by
 //   retrying, and a request whose pipe failed is sent once more. At end of stdin it waits for the child; when the
 //   child exits it prints "child exited with code N" and exits with that code.
-// Example:
-//   mono ParentStandIn.exe ../OCSConnector.exe standalone <<'EOF'
-//   configureConnectorProperties {"ocsHost":"pool01.example.com","ocsTransport":"tcp","rtcPipePoolSize":2}
-//   login {"sipUri":"sip:alice@example.com","reqId":1}
-//   configureConnectorStop
-//   EOF
+// Like a real parent it waits for each reply, not for events: wait for configComplete before a login, and for
+// endpointEstablished before using it (README.md shows a paced session).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -9,9 +9,9 @@ using Microsoft.Rtc.Signaling;
 
 namespace Microsoft.Rtc.Collaboration
 {
-    public enum ConversationState { Idle, Establishing, Established, Conferencing, Conferenced, Terminating, Terminated }
+    public enum ConversationState { Idle, Establishing, Established, Conferencing, Conferenced, Terminated }
 
-    public enum CallState { Idle, Incoming, Establishing, Established, Terminating, Terminated }
+    public enum CallState { Idle, Incoming, Establishing, Established, Terminated }
 
     public enum MediaFlowState { Idle, Active, Terminated }
 

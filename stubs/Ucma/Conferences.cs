@@ -21,7 +21,7 @@ namespace Microsoft.Rtc.Collaboration.ComponentModel
 
 namespace Microsoft.Rtc.Collaboration.ConferenceManagement
 {
-    public enum ConferenceAdmissionPolicy { ClosedAuthenticated, OpenAuthenticated, Anonymous }
+    public enum ConferenceAdmissionPolicy { Anonymous }
 
     public class ConferenceMcuInformation
     {
@@ -75,7 +75,7 @@ namespace Microsoft.Rtc.Collaboration.ConferenceManagement
 
 namespace Microsoft.Rtc.Collaboration
 {
-    public enum ConferenceSessionState { Idle, Connecting, Connected, Disconnecting, Disconnected }
+    public enum ConferenceSessionState { Idle, Connected }
 
     public class ConferenceJoinInformation
     {

@@ -11,7 +11,7 @@ using Microsoft.Rtc.Signaling;
 
 namespace Microsoft.Rtc.Collaboration
 {
-    public enum LocalEndpointState { Idle, Establishing, Established, Reestablishing, Terminating, Terminated }
+    public enum LocalEndpointState { Idle, Establishing, Established, Terminating, Terminated }
 
     public class LocalEndpointStateChangedEventArgs : EventArgs
     {

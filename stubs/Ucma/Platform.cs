@@ -8,7 +8,7 @@ using Microsoft.Rtc.Signaling;
 
 namespace Microsoft.Rtc.Collaboration
 {
-    public enum SipTransportType { None, Tcp, Tls }
+    public enum SipTransportType { Tcp, Tls }
 
     public static class UnhandledExceptionManager
     {

@@ -16,7 +16,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
     public enum PublishOperation { Add, Update, Delete }
 
-    public enum ExpiryPolicy { Persistent, Endpoint, Time, User }
+    public enum ExpiryPolicy { Persistent, Endpoint }
 
     public enum SourceNetwork { Unknown, Domain, SameEnterprise, Federated, PublicCloud }
 

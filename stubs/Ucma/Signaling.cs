@@ -42,7 +42,7 @@ namespace Microsoft.Rtc.Signaling
         public string Uri { get; private set; }
     }
 
-    public enum RegistrationState { Idle, Registering, Registered, Unregistering, Unregistered }
+    public enum RegistrationState { Registering, Registered, Unregistered }
 
     public class RegistrationStateChangedEventArgs : EventArgs
     {

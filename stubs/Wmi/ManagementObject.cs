@@ -45,15 +45,13 @@ namespace System.Management
             parentProcessId = uint.Parse(fields[1]);
         }
 
-        // Win32_Process.ParentProcessId is a uint32. Reads the object first if Get was not called.
+        // Win32_Process.ParentProcessId is a uint32, known once Get has read the object.
         public object this[string propertyName]
         {
             get
             {
                 if (!string.Equals(propertyName, "ParentProcessId", StringComparison.OrdinalIgnoreCase))
                     throw new ManagementException("Not found");
-                if (parentProcessId == null)
-                    Get();
                 return parentProcessId.Value;
             }
         }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
@@ -16,8 +15,8 @@ namespace OCSConnector.Tests
         {
             using (Connector c = new Connector())
             {
+                // The harness has waited for 8 and connected to the config and event pipes.
                 Assert.Contains("started", c.SupportLog);
-                Assert.True(File.Exists("/tmp/CoreFxPipe_OCSConnectorConfigPipe1") && File.Exists("/tmp/CoreFxPipe_OCSConnectorEventPipe1"));
             }
         }
 
