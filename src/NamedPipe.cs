@@ -95,7 +95,7 @@ namespace OCSConnector
             {
                 if (pipeServer == null || !connectionWithOtherEndInitialized)
                 {
-                    Logger.logDev(MethodBase.GetCurrentMethod(), "No client on {0}, event dropped: {1}", fullPipeName, msg);
+                    Logger.logDev(MethodBase.GetCurrentMethod(), "No client on {0}, event dropped", fullPipeName);
                     return;
                 }
                 try

@@ -70,15 +70,17 @@ namespace OCSConnector
             uep.setLoggingOut();
             RtcRequestHandler.Instance.removeCachedUserEndpoint(sipUri);
 
-            if (UcmaProxy.property_terminateConversationsOnLogout)
+            foreach (Conversation conversation in uep.GetConversations())
             {
-                foreach (Conversation conversation in uep.GetConversations())
+                OcscConversation ocscConversation = RtcRequestHandler.Instance.getCachedOcscConversation(sipUri, conversation.Id);
+                if (UcmaProxy.property_terminateConversationsOnLogout && ocscConversation != null)
                 {
-                    OcscConversation ocscConversation = RtcRequestHandler.Instance.getCachedOcscConversation(sipUri, conversation.Id);
-                    if (ocscConversation != null)
-                    {
-                        conversation.BeginTerminate(new AsyncCallback(RtcCallConversationRequestHandler.ConversationTerminateCompleted), ocscConversation);
-                    }
+                    conversation.BeginTerminate(new AsyncCallback(RtcCallConversationRequestHandler.ConversationTerminateCompleted), ocscConversation);
+                }
+                else
+                {
+                    // Ends with her endpoint, whose calls' state handler leaves the cache alone.
+                    RtcRequestHandler.Instance.removeCachedOcscConversation(sipUri, conversation.Id);
                 }
             }
 

@@ -127,7 +127,6 @@ namespace OCSConnector
         /**
          * Cleanup stream and thread
          */
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]  // the manager's Stop and the listener's finally may close at once
         internal void close()
         {
             // Cleared first so a loop that is still running stops at its next check.
@@ -135,11 +134,16 @@ namespace OCSConnector
 
             // A null check makes repeated close calls harmless; the listener's finally block calls
             // close as well.
-            if (pipeServer != null)
+            // The manager's Stop and the listener's finally may close at once, so the check and
+            // the release are locked; the Abort below stays outside the lock.
+            lock (this)
             {
-                pipeServer.Close();
-                pipeServer.Dispose();
-                pipeServer = null;
+                if (pipeServer != null)
+                {
+                    pipeServer.Close();
+                    pipeServer.Dispose();
+                    pipeServer = null;
+                }
             }
 
             // double-up on interrupting the thread (listener blocks on readPipe if no (new) data, so "Listen" may not be checked)

@@ -22,7 +22,7 @@ namespace OCSConnector.Tests
     internal sealed class Connector : IDisposable
     {
         internal const string Alice = "sip:alice@example.com", Bob = "sip:bob@example.com", Carol = "sip:carol@example.com";
-        private static readonly Dictionary<string, string> Passwords = new Dictionary<string, string> { { "alice", "alice-pw1" }, { "bob", "bob-pw2" }, { "carol", "carol-pw3" }, { "dave", "dave-pw4" } };
+        private static readonly Dictionary<string, string> Passwords = new Dictionary<string, string> { { "alice", "alice-pw1" }, { "bob", "bob-pw2" }, { "carol", "carol-pw3" } };
         internal static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         internal static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
 

@@ -41,8 +41,8 @@ namespace OCSConnector.Tests
                 c.Rtc("heartbeat", new { });
                 c.Config("configureLog", new { logLevel = 100, verboseLevel = 4 });
                 c.Rtc("logout", new { sipUri = Connector.Alice, reqId = 1 });
-                Assert.DoesNotContain("4Heartbeat sent back", c.Output);
                 c.WaitOutput(l => l.StartsWith("6Received request to logout"));
+                Assert.DoesNotContain("4Heartbeat sent back", c.Output);
             }
         }
 

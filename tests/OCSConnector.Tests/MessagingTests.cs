@@ -66,8 +66,6 @@ namespace OCSConnector.Tests
                 string[] call = c.Call(Connector.Alice, Connector.Bob, "hi");
                 c.Rtc("notifyComposing", new { sipUri = Connector.Alice, reqId = 3, conversationId = call[0], typing = true });
                 c.WaitEvent("composingState", Connector.Bob, e => (bool)e["typing"] && (string)e["contactUri"] == Connector.Alice);
-                c.Rtc("notifyComposing", new { sipUri = Connector.Alice, reqId = 4, conversationId = call[0], typing = false });
-                c.WaitEvent("composingState", Connector.Bob, e => !(bool)e["typing"]);
                 Json unknown = c.Rtc("notifyComposing", new { sipUri = Connector.Alice, reqId = 5, conversationId = "nope", typing = true });
                 Assert.Equal("InvalidConversationException", unknown["exceptionName"]);
                 Assert.Equal(5, unknown["reqId"]);

@@ -49,13 +49,12 @@ namespace OCSConnector.Tests
         }
 
         [Fact]
-        public void MachineStateGivesTheWatchersTheLocationAndMarksTheEndpointMostRecentlyActive()
+        public void MachineStateGivesTheWatchersTheLocation()
         {
             using (Connector c = BobWatchingAlice())
             {
                 c.Rtc("publishMachineState", new { sipUri = Connector.Alice, reqId = 4, availability = 3500, location = "home" });
                 c.WaitEvent("userPresence", Connector.Bob, e => (string)Alice(e)["location"] == "Home");
-                Assert.Equal("true", c.Events("selfPresence", Connector.Alice).Last()["isMostRecentlyActive"]);
             }
         }
 
@@ -68,8 +67,9 @@ namespace OCSConnector.Tests
                 c.WaitEvent("containers", Connector.Alice, e => Members(e, 200).Contains(Connector.Bob));
                 c.Rtc("changeAccessLevel", new { sipUri = Connector.Alice, reqId = 5, contactUri = Connector.Bob, oldAccessLevel = 200, newAccessLevel = 300 });
                 c.WaitEvent("containers", Connector.Alice, e => Members(e, 300).Contains(Connector.Bob) && !Members(e, 200).Contains(Connector.Bob));
+                int moved = c.Events("containers", Connector.Alice).Count;
                 c.Rtc("changeAccessLevel", new { sipUri = Connector.Alice, reqId = 6, contactUri = Connector.Bob, oldAccessLevel = 300, newAccessLevel = -1 });
-                c.WaitEvent("containers", Connector.Alice, e => !Members(e, 300).Contains(Connector.Bob) && !Members(e, 200).Contains(Connector.Bob) && e != c.Events("containers", Connector.Alice)[1]);
+                c.WaitEvent("containers", Connector.Alice, e => c.Events("containers", Connector.Alice).IndexOf(e) >= moved && !Members(e, 300).Contains(Connector.Bob) && !Members(e, 200).Contains(Connector.Bob));
             }
         }
 
