@@ -206,12 +206,16 @@ namespace OCSConnector
             // dNSHostName equals the configured host.
             String ldapPath = "LDAP://" + UcmaProxy.domain.Name;
             String poolDomain=null; //The pool domain/poolFQDN
-            DirectoryEntry ldapConnection = new DirectoryEntry(ldapPath);
-            DirectorySearcher searcher = new DirectorySearcher(ldapConnection);
-            // The host is escaped so that characters such as * or ( in it are matched literally
-            // instead of changing the filter.
-            searcher.Filter = "(&(dNSHostName="+escapeLdapFilterValue(host)+")(objectClass=msRTCSIP-Pool))";
-            SearchResult results = searcher.FindOne();
+            SearchResult results;
+            // Both are disposed once the search is done, also when FindOne throws.
+            using (DirectoryEntry ldapConnection = new DirectoryEntry(ldapPath))
+            using (DirectorySearcher searcher = new DirectorySearcher(ldapConnection))
+                {
+                // The host is escaped so that characters such as * or ( in it are matched literally
+                // instead of changing the filter.
+                searcher.Filter = "(&(dNSHostName="+escapeLdapFilterValue(host)+")(objectClass=msRTCSIP-Pool))";
+                results = searcher.FindOne();
+                }
                 
             // Get the pool domain for the server we are using
             if(results!=null)
@@ -234,13 +238,13 @@ namespace OCSConnector
                 // The version is read from the pool FQDN's remote HKLM, which needs remote
                 // registry access; any failure leaves property_version null.
                 RegistryKey key=null;
+                RegistryKey baseKey=null;
                 try
                     {
-                    key = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, poolDomain);
+                    baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, poolDomain);
                     // OpenSubKey returns null when the key is absent, so GetValue then throws and
-                    // the catch resets the version to null; the base key reference is overwritten,
-                    // so only the subkey is closed in finally.
-                    key = key.OpenSubKey(@"Software\Microsoft\Real-Time Communications", false);	//get version from OCS registry	
+                    // the catch resets the version to null; both keys are closed in finally.
+                    key = baseKey.OpenSubKey(@"Software\Microsoft\Real-Time Communications", false);	//get version from OCS registry	
                     UcmaProxy.property_version=(string)key.GetValue("ProductVersion");
                     // ProductVersion is cut to its first three characters so it can be compared
                     // with entries such as "3.5" or "4.0"; for example "4.0.7577.0" becomes "4.0".
@@ -264,6 +268,10 @@ namespace OCSConnector
                     if (key!=null)
                         {
                         key.Close();
+                        }
+                    if (baseKey!=null)
+                        {
+                        baseKey.Close();
                         }
                     }
 		        }

@@ -69,8 +69,14 @@ namespace OCSConnector
 				}
 			}
 
-            //Only write to the first pipe
-            ((WriteOnlyNamedPipe)pipePool[basePipeName + 1]).write(newMsg);
+            //Only write to the first pipe. While the pool is recycling it, there is no client to write to.
+            WriteOnlyNamedPipe wPipe = (WriteOnlyNamedPipe)pipePool[basePipeName + 1];
+            if (wPipe == null)
+            {
+                Logger.logDev(MethodBase.GetCurrentMethod(), "No pipe {0} in the pool, event dropped", basePipeName + 1);
+                return;
+            }
+            wPipe.write(newMsg);
         }
 
         private void start()
@@ -137,13 +143,17 @@ namespace OCSConnector
             listen = false;
 			try
 			{
-				foreach (DictionaryEntry de in pipePool)
+				// The monitor thread may still add or remove a pipe; the lock keeps it out while the pool is walked.
+				lock (pipePool.SyncRoot)
 				{
-					WriteOnlyNamedPipe wPipe = (WriteOnlyNamedPipe)de.Value;
-					Logger.logDebug(MethodBase.GetCurrentMethod(), "Stopping/closing pipe " + wPipe.fullPipeName);
-					wPipe.close();
+					foreach (DictionaryEntry de in pipePool)
+					{
+						WriteOnlyNamedPipe wPipe = (WriteOnlyNamedPipe)de.Value;
+						Logger.logDebug(MethodBase.GetCurrentMethod(), "Stopping/closing pipe " + wPipe.fullPipeName);
+						wPipe.close();
+					}
+					pipePool.Clear();
 				}
-				pipePool.Clear();
 				Logger.logDev(MethodBase.GetCurrentMethod(), "Aborting " + mainThread.Name);
 				mainThread.Abort();
 			}
@@ -279,13 +289,17 @@ namespace OCSConnector
             listen = false;
 			try
 			{
-				foreach (DictionaryEntry de in pipePool)
+				// The monitor thread may still add or remove a pipe; the lock keeps it out while the pool is walked.
+				lock (pipePool.SyncRoot)
 				{
-					ServerNamedPipe sPipe = (ServerNamedPipe)de.Value;
-					Logger.logDebug(MethodBase.GetCurrentMethod(), "Stopping/closing server pipe " + sPipe.fullPipeName);
-					sPipe.close();
+					foreach (DictionaryEntry de in pipePool)
+					{
+						ServerNamedPipe sPipe = (ServerNamedPipe)de.Value;
+						Logger.logDebug(MethodBase.GetCurrentMethod(), "Stopping/closing server pipe " + sPipe.fullPipeName);
+						sPipe.close();
+					}
+					pipePool.Clear();
 				}
-				pipePool.Clear();
 				Logger.logDev(MethodBase.GetCurrentMethod(), "Aborting " + mainThread.Name);
 				mainThread.Abort();
 			}

@@ -424,10 +424,10 @@ namespace OCSConnector
         internal static Boolean property_autoProvision = true;
         internal static Int32 property_requestPipePoolSize = 4;
         /// <summary>
-        /// This is evaluated when the type initializes, so it throws if the machine is not joined
-        /// to a domain.
+        /// This is looked up at each use, so on a machine that is not joined to a domain only the
+        /// directory lookups that need it fail, not the whole type.
         /// </summary>
-        internal static Domain domain = Domain.GetComputerDomain();
+        internal static Domain domain { get { return Domain.GetComputerDomain(); } }
         internal static String property_ocsHostDomain = null;
 
         internal static String property_version = null;
@@ -478,6 +478,8 @@ namespace OCSConnector
 
                 // Clearing the singleton makes getInstance run the constructor again on a restart.
                 ucmaProxyInstance = null;
+                // A restart must not inherit the previous pass's success.
+                ocsConnectivitySuccessfullyInitialized = false;
                 UcmaProxy.getInstance();
 
                 // This is released either by a failed connectivity attempt in
@@ -798,10 +800,10 @@ namespace OCSConnector
         {
             Command cmd;
             String cmdStr;
-            // Other input is ignored. A null from ReadLine at the end of input would throw here.
+            // Other input is ignored. The end of input (null from ReadLine) stops the service.
             while (true) {
                 cmdStr = System.Console.ReadLine();
-                if (cmdStr.ToLower().Equals("stop")) {
+                if (cmdStr == null || cmdStr.ToLower().Equals("stop")) {
                     cmd = Command.SERVICE_SHUTDOWN;
                     break;
                 }
@@ -815,9 +817,7 @@ namespace OCSConnector
 
         private Command getBBCSCommand()
         {
-            // The reset means only a command set after this point wakes the waiter, so a command
-            // stored before the reset does not release it.
-            processCommandEvent.Reset();
+            // The event is new on each pass, so a command set before this wait still releases it.
             processCommandEvent.WaitOne();
             return processCommandFromBBCS;
         }
@@ -872,7 +872,7 @@ namespace OCSConnector
 
             // close the error log files
             InitializationLog.Instance.write("shutdown complete " + String.Format("{0:d/M/yyyy HH:mm:ss:fff}", DateTime.Now));
-            // The support log is closed on every pass, including restarts.
+            // The support log is closed on every pass, including restarts; a restart opens it again.
             InitializationLog.Instance.close();
             return restart;
         }
@@ -886,9 +886,20 @@ namespace OCSConnector
         internal void PlatformStartupCompleted(IAsyncResult result)
         {
             CollaborationPlatform collabPlatform = result.AsyncState as CollaborationPlatform;
-            // EndStartup rethrows any startup failure here on a UCMA thread. In that case the
-            // success flag and the event below are never set.
-            collabPlatform.EndStartup(result);
+            // EndStartup rethrows any startup failure here on a UCMA thread. That is reported like
+            // a failed attempt in initializeOcsConnectivity: the parent is told, then Main is
+            // released with the success flag false.
+            try {
+                collabPlatform.EndStartup(result);
+            }
+            catch (Exception e) {
+                String statusDescription = "Error: " + e.Message +
+                        (e.InnerException == null ? "" : "InnerException" + e.InnerException.Message);
+                Logger.logError(MethodBase.GetCurrentMethod(), statusDescription);
+                sendConfigCompleteEvent(ERROR_OCS_SERVER_CONNECTIVITY, statusDescription);
+                initializeOcsConnectivityAttemptCompletedEvent.Set();
+                return;
+            }
             Logger.logInfo(MethodBase.GetCurrentMethod(), "UCMA collaboration platform started");
 
             // The flag must be set before the event is released, because Main reads it immediately
@@ -1095,6 +1106,8 @@ namespace OCSConnector
                 }
             }
             catch (Exception) { }
+            // The next use, after a restart, opens the file again.
+            instance = null;
         }
     }
 }

@@ -276,7 +276,7 @@ namespace OCSConnector
         public static string formatForConsoleWrite(string[] array)
         {
             string strResult = "";
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; array != null && i < array.Length; i++)
             {
                 strResult += array[i];
                 if (i < array.Length - 1)

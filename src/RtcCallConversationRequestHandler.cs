@@ -312,7 +312,21 @@ namespace OCSConnector
                 if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Schedule conference failed for {0}: {1}: {2}, inner exception: {3}",
                     sco.sipUri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
+                sendConferenceCallFailed(ipo, e);
             }
+        }
+
+        /// <summary>
+        /// Sends the conference join failure event that the inviteParticipants reply promises for
+        /// a failed async step, in the form that CallEstablishCompleted uses.
+        /// </summary>
+        private static void sendConferenceCallFailed(InviteParticipantsOperation ipo, Exception e)
+        {
+            string participantUri = (ipo.participants.Length > 0) ? ipo.participants[ipo.participants.Length - 1] : "";
+            JsonEvent_conferenceCallFailed event_conferenceCallFailed = new JsonEvent_conferenceCallFailed(
+                ipo.ocscConv.conversation.LocalParticipant.Uri, ipo.ocscConv.reqId, ipo.ocscConv.id, participantUri, "");
+            event_conferenceCallFailed.errorText = e.Message;
+            UcmaProxy.eventChannel.Write(JsonUtil.serializeToJsonString(event_conferenceCallFailed));
         }
 
         private void ConferenceSession_StateChanged(object sender, StateChangedEventArgs<ConferenceSessionState> e)
@@ -357,6 +371,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants for {0} failed: {1}: {2}, inner exception: {3}",
                     conv.LocalParticipant.Uri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
+                sendConferenceCallFailed(ipo, e);
             }
         }
 
@@ -456,6 +471,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants escalation to conference of conversation {0} of {1} failed: {2}: {3}, inner exception: {4}",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
+                sendConferenceCallFailed(ipo, e);
             }
         }
 

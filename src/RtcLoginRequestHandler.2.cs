@@ -1321,6 +1321,8 @@ namespace OCSConnector
             if (LogonUser(userName, userDomain, Marshal.PtrToStringAnsi(password), 3, 0, ref token))
             {
                 authenticated = true;
+                // Only the check is needed, so the token that LogonUser opened is closed at once.
+                new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(token).Dispose();
             }
             Marshal.ZeroFreeGlobalAllocAnsi(password);
             return authenticated;

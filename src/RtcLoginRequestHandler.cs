@@ -788,6 +788,13 @@ namespace OCSConnector
                         // forest never counts as found.
                         result = false;
                     }
+                    finally
+                    {
+                        // The results of this forest's search are released before the next one.
+                        if (src != null)
+                            src.Dispose();
+                        src = null;
+                    }
                 }
 
 
@@ -1696,6 +1703,8 @@ namespace OCSConnector
             if (LogonUser(userName, userDomain, Marshal.PtrToStringAnsi(password), 3, 0, ref token))
             {
                 result = true;
+                // Only the check is needed, so the token that LogonUser opened is closed at once.
+                new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(token).Dispose();
             }
 
 

@@ -72,8 +72,7 @@ namespace OCSConnector
             JsonMethodReturnValue_Normal response = new JsonMethodReturnValue_Normal(parameters.sipUri, parameters.reqId);
             String responseJson = JsonUtil.serializeToJsonString(response);
 
-            // If no endpoint is cached, the null reference is caught below, but the catch also
-            // dereferences ep.
+            // If no endpoint is cached, the null reference is caught and logged below.
             UserEndpoint ep = RtcRequestHandler.Instance.getCachedUserEndpoint(parameters.sipUri);
             try
             {
@@ -122,7 +121,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= Logger.DEBUG)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Change access level for {0} failed: {1}: {2}, inner exception: {3}",
-                                ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
+                                parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
                 }
             }
 
@@ -175,7 +174,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= Logger.DEBUG)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Acknowledge subscriber for {0} failed: {1}: {2}, inner exception: {3}",
-                                ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
+                                parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
                 }
             }
 
@@ -255,7 +254,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= Logger.DEBUG)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Publish machine state for {0} failed: {1}: {2}, inner exception: {3}",
-                                ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
+                                parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
                 }
             }
 
@@ -331,7 +330,7 @@ namespace OCSConnector
                 if (Logger.logLevel >= Logger.DEBUG)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Publish basic self presence for {0} failed: {1}: {2}, inner exception: {3}",
-                                ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
+                                parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
                 }
             }
 

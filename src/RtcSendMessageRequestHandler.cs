@@ -189,7 +189,8 @@ namespace OCSConnector
 				{
 					ToastMessage toastMessage = new ToastMessage(msg);
                     // Only the first recipient is called; the rest of the array is ignored. An
-                    // empty array throws here and is only logged, so no callFailed event is sent.
+                    // empty array throws here; the conversation is then dropped and the reply
+                    // carries no new conversation id.
                     instantMessagingCall.BeginEstablish(recipients[0], toastMessage, null, new AsyncCallback(CallEstablishCompleted), ocscConversation);
 					// These handlers are attached only if BeginEstablish did not throw.
 					conversation.RemoteParticipantAttendanceChanged += new EventHandler<ParticipantAttendanceChangedEventArgs>(RtcCallConversationRequestHandler.Conversation_RemoteParticipantAttendanceChanged);
@@ -198,6 +199,8 @@ namespace OCSConnector
 				catch (Exception e)
 				{
 					Logger.logDebug(MethodInfo.GetCurrentMethod(), "Send message for {0} failed: {1}: {2}, inner exception: {3}", sipUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
+					RtcRequestHandler.Instance.removeCachedOcscConversation(sipUri, conversation.Id);
+					newConversationId = "";
 				}
 			}
 			else
@@ -207,7 +210,7 @@ namespace OCSConnector
 				{
 					// Nothing is reported back to the client here, so the reply still looks
 					// successful.
-					Logger.logWarning(MethodInfo.GetCurrentMethod(), "Attempt to send message from {0} to {1} FAILED because conversation/call {2} could not be found: {3}", sipUri, recipients[0], Logger.scrubID(conversationId), Logger.scrubMsg(msg));
+					Logger.logWarning(MethodInfo.GetCurrentMethod(), "Attempt to send message from {0} to {1} FAILED because conversation/call {2} could not be found: {3}", sipUri, RtcRequestHandler.formatForConsoleWrite(recipients), Logger.scrubID(conversationId), Logger.scrubMsg(msg));
 				}
 				else
 				{
@@ -308,7 +311,8 @@ namespace OCSConnector
 		}
 
 		/// <summary>
-		/// Ends an async send. Success counts toward MESSAGE_SENT; failure is only logged.
+		/// Ends an async send. Success counts toward MESSAGE_SENT; a failure is logged and sent to
+		/// the client as callFailed, since its reply has already reported success.
 		/// </summary>
 		private void SendMessageCompleted(System.IAsyncResult result)
 		{
@@ -322,6 +326,10 @@ namespace OCSConnector
 			catch (Exception e)
 			{
 				Logger.logDebug(MethodInfo.GetCurrentMethod(), "Conversation {0}, message send by {1} failed: {2}: {3}, inner exception: {4}", Logger.scrubID(ocscConversation.id), ocscConversation.conversation.LocalParticipant, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
+				InstantMessagingCall instantMessagingCall = ocscConversation.instantMessagingCall;
+				JsonEvent_callFailed jsonCallFailed = new JsonEvent_callFailed(ocscConversation.conversation.LocalParticipant.Uri, ocscConversation.reqId, ocscConversation.id, instantMessagingCall.RemoteEndpoint == null ? null : instantMessagingCall.RemoteEndpoint.Participant.Uri);
+				jsonCallFailed.errorText = e.Message;
+				UcmaProxy.eventChannel.Write(JsonUtil.serializeToJsonString(jsonCallFailed));
 			}
 		}
 

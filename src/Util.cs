@@ -40,6 +40,15 @@ namespace OCSConnector {
 							versionMatched = true;
 						}
 					}
+					else if (header.GetValue().Contains("RTC/5.0"))
+					{
+						what = "Lync 2013";
+						result = true;
+						if (UcmaProxy.property_imsubtype == subType.MS_LYNC_2013)
+						{
+							versionMatched = true;
+						}
+					}
                     else if (header.GetValue().Contains("RTC/2.0"))
                     {
                         what = "LCS 2005";

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly string path;
         private string dn;
@@ -29,6 +29,9 @@ namespace System.DirectoryServices
         {
             get { return dn ?? (dn = DirectoryStore.ResolvePath(path)); }
         }
+
+        // The in-memory directory holds no connection to release.
+        public void Dispose() { }
 
         public PropertyCollection Properties
         {

@@ -6,7 +6,7 @@ using System.DirectoryServices.ActiveDirectory;
 
 namespace System.DirectoryServices
 {
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry searchRoot;
 
@@ -22,6 +22,9 @@ namespace System.DirectoryServices
         }
 
         public string Filter { get; set; }
+
+        // The in-memory directory holds no connection to release.
+        public void Dispose() { }
 
         public SearchResult FindOne()
         {
@@ -104,7 +107,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         private readonly List<SearchResult> results;
 
@@ -122,5 +125,8 @@ namespace System.DirectoryServices
         {
             return results.GetEnumerator();
         }
+
+        // The in-memory directory holds no connection or handle to release.
+        public void Dispose() { }
     }
 }

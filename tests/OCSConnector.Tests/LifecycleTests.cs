@@ -69,6 +69,9 @@ namespace OCSConnector.Tests
                 Assert.Empty(c.Config("configureEventChannelClose", new { minDelaySeconds = 1 }));
                 Assert.True(watch.ElapsedMilliseconds >= 1000);
                 Assert.Equal(-1, c.EventPipe.ReadByte());
+                // While the closed event pipe is out of the pool, an event is dropped and the request still answered.
+                c.WaitOutput(l => l.Contains("Closed pipe instance OCSConnectorEventPipe1 removed from pipe pool"));
+                Assert.Equal("echo", c.Rtc("heartbeat", new { })["sipUri"]);
                 c.EventPipe = Connector.OpenPipe("OCSConnectorEventPipe1", PipeDirection.In, 20);
             }
         }
@@ -99,6 +102,21 @@ namespace OCSConnector.Tests
                 c.Connect();
                 Assert.Equal(0, c.Configure()["errorCode"]);
                 Assert.False(c.Process.HasExited);
+            }
+        }
+
+        [Fact]
+        public void AFailedConfigurationAfterARestartEndsTheProgram()
+        {
+            using (Connector c = new Connector())
+            {
+                c.Configure();
+                c.ClearOutput();
+                c.Config("configureConnectorStop", new { reason = 0 });
+                c.WaitOutput(l => l == "8");
+                c.Connect();
+                Assert.Equal(3, c.Configure(new Json { { "ocsTransport", "tls" }, { "autoProvision", false } })["errorCode"]);
+                Assert.True(c.Process.WaitForExit(15000));
             }
         }
 

@@ -92,15 +92,24 @@ namespace OCSConnector.Tests
             }
         }
 
-        [Fact]
-        public void UnsupportedServerVersionFailsTheEndpoint()
+        [Theory]
+        [InlineData("RTC/2.0.6362 LCS", 4, false)]
+        [InlineData("RTC/5.0.8308.0 Lync 2013", 5, true)]
+        public void OnlyASupportedServerVersionEstablishesTheEndpoint(string server, int imsubtype, bool supported)
         {
-            using (Connector c = new Connector(env: "UCMA_STANDIN_SERVER=RTC/2.0.6362 LCS"))
+            using (Connector c = new Connector(env: "UCMA_STANDIN_SERVER=" + server))
             {
-                c.Configure();
+                c.Configure(new Json { { "imsubtype", imsubtype } });
                 c.Login("alice", 1);
-                Assert.Equal(80, c.WaitEvent("endpointFailed", Connector.Alice)["errorCode"]);
-                Assert.Empty(c.Events("endpointEstablished"));
+                if (supported)
+                {
+                    c.WaitEvent("endpointEstablished", Connector.Alice);
+                }
+                else
+                {
+                    Assert.Equal(80, c.WaitEvent("endpointFailed", Connector.Alice)["errorCode"]);
+                    Assert.Empty(c.Events("endpointEstablished"));
+                }
             }
         }
 

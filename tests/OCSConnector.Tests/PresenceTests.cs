@@ -73,6 +73,19 @@ namespace OCSConnector.Tests
             }
         }
 
+        [Fact]
+        public void PresenceRequestsForAUserWhoIsNotLoggedInGetTheNormalReply()
+        {
+            using (Connector c = new Connector())
+            {
+                c.Configure();
+                Assert.DoesNotContain("exceptionName", c.Rtc("changeAccessLevel", new { sipUri = Connector.Alice, reqId = 1, contactUri = Connector.Bob, oldAccessLevel = -1, newAccessLevel = 200 }).Keys);
+                Assert.DoesNotContain("exceptionName", c.Rtc("acknowledgeSubscriber", new { sipUri = Connector.Alice, reqId = 2, contactId = Connector.Bob }).Keys);
+                Assert.DoesNotContain("exceptionName", c.Rtc("publishMachineState", new { sipUri = Connector.Alice, reqId = 3, availability = 3500 }).Keys);
+                Assert.DoesNotContain("exceptionName", c.Rtc("publishBasicSelfPresence", new { sipUri = Connector.Alice, reqId = 4, availability = 3500, resetStatus = false }).Keys);
+            }
+        }
+
         private static List<string> Members(Json containers, int id)
         {
             return ((IEnumerable)((IEnumerable)containers["containers"]).Cast<Json>().Single(k => (int)k["id"] == id)["members"]).Cast<string>().ToList();
