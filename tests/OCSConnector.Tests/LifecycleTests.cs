@@ -90,7 +90,7 @@ namespace OCSConnector.Tests
         }
 
         [Fact]
-        public void StopWithReasonZeroRestarts()
+        public void StopWithReasonZeroRestartsAndEachPassNeedsItsOwnSuccessfulConfiguration()
         {
             using (Connector c = new Connector())
             {
@@ -102,15 +102,6 @@ namespace OCSConnector.Tests
                 c.Connect();
                 Assert.Equal(0, c.Configure()["errorCode"]);
                 Assert.False(c.Process.HasExited);
-            }
-        }
-
-        [Fact]
-        public void AFailedConfigurationAfterARestartEndsTheProgram()
-        {
-            using (Connector c = new Connector())
-            {
-                c.Configure();
                 c.ClearOutput();
                 c.Config("configureConnectorStop", new { reason = 0 });
                 c.WaitOutput(l => l == "8");
