@@ -185,11 +185,11 @@ namespace OCSConnector
 			// every stop request results in some command.
 			if(Enum.IsDefined(typeof(Command), methodParams.reason))
                 {
-                UcmaProxy.getInstance().setCommandFromJALREZO((Command)methodParams.reason);
+                UcmaProxy.getInstance().setCommandFromBBCS((Command)methodParams.reason);
                 }
             else
                 {
-                UcmaProxy.getInstance().setCommandFromJALREZO(Command.SERVICE_SHUTDOWN);
+                UcmaProxy.getInstance().setCommandFromBBCS(Command.SERVICE_SHUTDOWN);
                 }
 
             return jsonReturnValue;

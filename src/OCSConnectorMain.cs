@@ -829,8 +829,6 @@ namespace OCSConnector
             processCommandEvent.Set();
         }
 
-        public void setCommandFromJALREZO(Command cmd) { setCommandFromBBCS(cmd); }
-
         private bool executeProcessCommand(Command cmd)
         {
             Boolean restart = false;
