@@ -33,7 +33,7 @@ namespace OCSConnector
             {
             JsonMethodParams_configureConnectorProperties methodParams = (JsonMethodParams_configureConnectorProperties) JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_configureConnectorProperties));
 
-            if (Logger.logLevel >= Logger.LOG_DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 {
                 MethodBase me = MethodBase.GetCurrentMethod();
                 Logger.logDev(me, "Received request to configure connector with properties ocsHost={0}, ocsPort={1}, ocsTransport={2}, ocsListeningPort={3}, ocsConnectionPoolSize={4}, logLevel={5}, verboseLevel={6}, loadbalanced={7}, autoProvison={8}, parentMonitorInterval={9}, rtcPipePoolSize={10}, terminateConversationsOnShutdown={11}, terminateConversationsOnLogout={12}, terminateSubscriptionsOnLogout={13}, statisticsInterval={14}", 
@@ -44,9 +44,9 @@ namespace OCSConnector
 
 			JsonMethodReturnValue_configureConnectorProperties methodReturnValue = new JsonMethodReturnValue_configureConnectorProperties();
 
-			// A requested level of 100 is mapped to Logger.LOG_DEV; any other value is stored as
+			// A requested level of 100 is mapped to Logger.DEVELOPER_DEBUG_LEVEL; any other value is stored as
 			// given with no range check.
-			UcmaProxy.property_logLevel = (methodParams.logLevel == 100) ? Logger.LOG_DEV : methodParams.logLevel;
+			UcmaProxy.property_logLevel = (methodParams.logLevel == 100) ? Logger.DEVELOPER_DEBUG_LEVEL : methodParams.logLevel;
 			Logger.logLevel = UcmaProxy.property_logLevel;
 
 			UcmaProxy.property_verboseLevel = methodParams.verboseLevel;
@@ -105,7 +105,7 @@ namespace OCSConnector
             // stops configuration.
             if (UcmaProxy.property_version == null || UcmaProxy.SUPPORTED_VERSIONS.Contains(UcmaProxy.property_version))
                 {
-                if (Logger.logLevel >= Logger.LOG_DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "The version of Communications Server detected during startup is: " + ((UcmaProxy.property_version==null)? "unknown": UcmaProxy.property_version));
 
                 // checking to make sure the detected version matches what was installed
@@ -124,7 +124,7 @@ namespace OCSConnector
             else
                 {
                 string unsupportedVersionMessage="The version of Communications Server detected is invalid. Version: " + UcmaProxy.property_version;
-                if (Logger.logLevel >= Logger.LOG_DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), unsupportedVersionMessage);
 
                 // Reports a failed configuration with code 1 instead of connecting, so the backend
@@ -143,7 +143,7 @@ namespace OCSConnector
         public string configureEventChannelClose(string jsonParams)
             {
             JsonMethodParams_configureEventChannelClose methodParams = (JsonMethodParams_configureEventChannelClose) JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_configureEventChannelClose));
-            if (Logger.logLevel >= Logger.LOG_DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 {
                 MethodBase me = MethodBase.GetCurrentMethod();
                 Logger.logDev(me, "Received request to close event channel with minDelaySeconds={0}", methodParams.minDelaySeconds);
@@ -171,7 +171,7 @@ namespace OCSConnector
         public string configureConnectorStop(string jsonParams)
             {
             JsonMethodParams_configureConnectorStop methodParams = (JsonMethodParams_configureConnectorStop)JsonUtil.deserializeFromJsonString(jsonParams,typeof(JsonMethodParams_configureConnectorStop));
-            if (Logger.logLevel >= Logger.LOG_DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             	{
 			    MethodBase me = MethodBase.GetCurrentMethod();
 			    Logger.logDev(me, "Received request to stop Connector reason=" + methodParams.reason);
@@ -257,7 +257,7 @@ namespace OCSConnector
                     }	
                 catch (Exception e) 
                     {
-                    if (Logger.logLevel >= Logger.LOG_DEBUG)
+                    if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                         {
                         Logger.logDebug(MethodBase.GetCurrentMethod(), "There was a problem trying to determine the version of Communications Server during startup: " + e.Message);                
                         }
@@ -308,15 +308,15 @@ namespace OCSConnector
 
 			// Logged at the current level before it changes, so whether this line appears depends
 			// on the old level.
-			if (Logger.logLevel >= Logger.LOG_INFO)
+			if (Logger.logLevel >= Logger.INFO_LEVEL)
                 {
                 MethodBase me = MethodBase.GetCurrentMethod();
                 Logger.logInfo(me, "Received request to configure Log: level={0}, verboseLevel={1}", methodParams.logLevel, methodParams.verboseLevel);
                 }
 
-            // Same 100-to-LOG_DEV mapping as in configureConnectorProperties; the two must stay in
+            // Same 100-to-DEVELOPER_DEBUG_LEVEL mapping as in configureConnectorProperties; the two must stay in
             // step.
-            UcmaProxy.property_logLevel = (methodParams.logLevel == 100) ? Logger.LOG_DEV : methodParams.logLevel;
+            UcmaProxy.property_logLevel = (methodParams.logLevel == 100) ? Logger.DEVELOPER_DEBUG_LEVEL : methodParams.logLevel;
             Logger.logLevel = UcmaProxy.property_logLevel;
 
             UcmaProxy.property_verboseLevel = methodParams.verboseLevel;

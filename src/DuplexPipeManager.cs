@@ -215,7 +215,7 @@ namespace OCSConnector
             mainThread.Name = basePipeName + " DuplexPipeManager Thread";
             mainThread.Start();
             Thread.Sleep(1000);
-            if (Logger.logLevel >= 4)
+            if (Logger.logLevel >= Logger.DEBUG_LEVEL)
             {
                 Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "{0} started", mainThread.Name);
             }
@@ -227,7 +227,7 @@ namespace OCSConnector
             {
                 string pipeName = basePipeName + (i + 1);
                 ServerNamedPipe sPipe = new ServerNamedPipe(pipeName, requestHandler);
-                if (Logger.logLevel >= 4)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "New pipe {0} created", pipeName);
                 }               
@@ -253,7 +253,7 @@ namespace OCSConnector
                             {
                                 pipePool.Remove(pipeName);
                                 sPipe.close();
-                                if (Logger.logLevel >= 4)
+                                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                                 {
                                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Closed pipe instance {0} removed from pipe pool", pipeName);
                                 }
@@ -263,7 +263,7 @@ namespace OCSConnector
                         {
                             ServerNamedPipe sPipe = new ServerNamedPipe(pipeName, requestHandler);
                             pipePool.Add(pipeName, sPipe);
-                            if (Logger.logLevel >= 4)
+                            if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                             {
                                 Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "New pipe {0} created", pipeName);
                             }

@@ -65,7 +65,7 @@ namespace OCSConnector
             }
             catch (Exception)
             {
-                if (Logger.logLevel >= Logger.DEV)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 {
                     Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Error trying to manually extract sipUri from methodParams");
                 }
@@ -86,7 +86,7 @@ namespace OCSConnector
             }
             catch (Exception)
             {
-                if (Logger.logLevel >= Logger.DEV)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 {
                     Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Error trying to manually extract reqId from methodParams");
                 }

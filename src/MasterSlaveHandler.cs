@@ -126,7 +126,7 @@ internal class MasterSlaveHandler {
     /// <returns>json object indicating success</returns>
     public string receivedHeartbeat(string jsonParams)
     {
-        if (Logger.isLogEnabled(4) && Logger.isVerboseEnabled(4)) {
+        if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && Logger.isVerboseEnabled(Logger.VERBOSE_ULTRA)) {
             Logger.logDebug("Heartbeat sent back");
         }
         UcmaProxy.eventChannel.Write(heartbeatEventValue);

@@ -27,23 +27,6 @@ namespace OCSConnector
         public const Int32 DEBUG_LEVEL = 4;
         public const Int32 DETAIL_LEVEL = 5;
         public const Int32 DEVELOPER_DEBUG_LEVEL = 6;
-        // The same levels under the names other callers use.
-        public const Int32 DEBUG = DEBUG_LEVEL;
-        public const Int32 DEV = DEVELOPER_DEBUG_LEVEL;
-        public const Int32 LOG_INFO = INFO_LEVEL;
-        public const Int32 LOG_DEBUG = DEBUG_LEVEL;
-        public const Int32 LOG_DEV = DEVELOPER_DEBUG_LEVEL;
-
-        /// <summary>
-        /// Levels used by the login handler: Quiet for warnings, Debug_plus as a verbose level.
-        /// </summary>
-        internal static class Priority
-        {
-            public const Int32 Quiet = WARNING_LEVEL;
-            public const Int32 Debug_plus = VERBOSE_HIGH;
-            public const Int32 Debug = DEBUG_LEVEL;
-            public const Int32 Verbose = DEVELOPER_DEBUG_LEVEL;
-        }
 
         // Verbose Levels.
         public const Int32 VERBOSE_NONE = 0;
@@ -307,15 +290,6 @@ namespace OCSConnector
         }
 
         #endregion
-    }
-
-    /// <summary>
-    /// Logging levels under the names the contact and group handler uses.
-    /// </summary>
-    internal static class LogLevel
-    {
-        public const Int32 debug = Logger.DEBUG_LEVEL;
-        public const Int32 devDebug = Logger.DEVELOPER_DEBUG_LEVEL;
     }
 
     internal class UcmaProxy
@@ -671,9 +645,7 @@ namespace OCSConnector
                     ServerPlatformSettings collabPlatformSettings =
                         new ServerPlatformSettings(_applicationName, "localhost", 0, null);
                     _collabPlatform = new CollaborationPlatform(collabPlatformSettings);
-                    // This compares a log level with a verbose constant, so the warning appears
-                    // whenever logLevel is 2 or more.
-                    if (Logger.logLevel >= Logger.VERBOSE_MEDIUM)
+                    if (Logger.logLevel >= Logger.WARNING_LEVEL)
                     {
                         Logger.logWarning(MethodBase.GetCurrentMethod(), "Transport to OCS is TCP");
                     }
@@ -681,7 +653,7 @@ namespace OCSConnector
                     RealTimeServerTcpConnectionManager connectionManager = _collabPlatform.ConnectionManager as RealTimeServerTcpConnectionManager;
                     connectionManager.DefaultMaximumNumberOfConnectionsPerPool = property_ocsConnectionPoolSize;
 
-                    if (Logger.logLevel >= Logger.VERBOSE_HIGH)
+                    if (Logger.logLevel >= Logger.INFO_LEVEL)
                     {
                         Logger.logInfo(MethodBase.GetCurrentMethod(), "Set RealTimeServerTcpConnectionManager DefaultMaximumNumberOfConnectionsPerPool=" + property_ocsConnectionPoolSize);
                     }

@@ -151,7 +151,7 @@ namespace OCSConnector
                 (JsonMethodParams_inviteParticipants)JsonUtil.deserializeFromJsonString(
                     jsonParams, typeof(JsonMethodParams_inviteParticipants));
 
-            if (Logger.logLevel >= 6) Logger.logDev(
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(
                 MethodBase.GetCurrentMethod(),
                 "Received request to invite participants with parameters sipUri={0}, reqId={1}, conversationId={2}, participants={3}",
                 mParams.sipUri, mParams.reqId, Logger.scrubID(mParams.conversationId),
@@ -192,7 +192,7 @@ namespace OCSConnector
                 // already in place when the IM flow is created later in the chain.
                 imCall.InstantMessagingFlowConfigurationRequested += ocscConv.instantMessagingCall_FlowConfigurationRequested;
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants for {0} created new conversation {1} for conference",
                     mParams.sipUri, Logger.scrubID(ocscConv.id) );
             }
@@ -205,7 +205,7 @@ namespace OCSConnector
                 // is started.
                 if (ocscConv == null)
                 {
-                    if (Logger.logLevel >= 2) Logger.logWarning(MethodBase.GetCurrentMethod(),
+                    if (Logger.logLevel >= Logger.WARNING_LEVEL) Logger.logWarning(MethodBase.GetCurrentMethod(),
                         "Invite participants for {0} failed because conversation {1} could not be found",
                         mParams.sipUri, Logger.scrubID(mParams.conversationId) );
 
@@ -228,7 +228,7 @@ namespace OCSConnector
                     // This handler is attached only at log level 6 or above, and attached again on
                     // every invite to the same conversation. With several invites, each state
                     // change is logged once per attachment.
-                    if (Logger.logLevel >= 6)
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                         conferenceSession.StateChanged += new EventHandler<StateChangedEventArgs<ConferenceSessionState>>(ConferenceSession_StateChanged);
 
                     // There are three paths by conversation state. Conferenced invites at once.
@@ -274,7 +274,7 @@ namespace OCSConnector
                 }
                 catch (Exception e)
                 {
-                    if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                    if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "Invite participants for {0} failed: {1}: {2}, inner exception: {3}",
                         uep.OwnerUri, e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
                 }
@@ -309,7 +309,7 @@ namespace OCSConnector
                     ipo );
             }
             catch (Exception e) {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Schedule conference failed for {0}: {1}: {2}, inner exception: {3}",
                     sco.sipUri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
                 sendConferenceCallFailed(ipo, e);
@@ -332,7 +332,7 @@ namespace OCSConnector
         private void ConferenceSession_StateChanged(object sender, StateChangedEventArgs<ConferenceSessionState> e)
         {
             ConferenceSession conferenceSession = sender as ConferenceSession;
-            if (Logger.logLevel >= 6) Logger.logDev(MethodBase.GetCurrentMethod(),
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(MethodBase.GetCurrentMethod(),
                 "Conference session state change for local participant {0}: {1} -> {2}",
                 conferenceSession.Conversation.LocalParticipant, e.PreviousState, e.State);
         }
@@ -349,7 +349,7 @@ namespace OCSConnector
                 // join conference - join is undone by conversation terminate and conference leave
                 conv.ConferenceSession.EndJoin(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants conference join to conversation {0} of {1} has completed successfully",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri);
 
@@ -368,7 +368,7 @@ namespace OCSConnector
                 }
             }
             catch (Exception e) {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants for {0} failed: {1}: {2}, inner exception: {3}",
                     conv.LocalParticipant.Uri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
                 sendConferenceCallFailed(ipo, e);
@@ -388,7 +388,7 @@ namespace OCSConnector
             {
                 ocscConv.instantMessagingCall.EndEstablish(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "The call in conversation {0} is now in the Established state", Logger.scrubID(ocscConv.id));
 
                 // conversation invitation of remote participants
@@ -409,7 +409,7 @@ namespace OCSConnector
                     responseText = e.ResponseData.ResponseText;
                 }
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Call in conversation {0} failed: FailureResponseException: {1}, responseCode={2}, responseText={3}",
                     Logger.scrubID(ocscConv.id), e.Message, responseCode, responseText);
             }
@@ -417,7 +417,7 @@ namespace OCSConnector
             {
                 escapingException = e;
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Call in conversation {0} failed: {1}: {2}, inner exception: {3}",
                     Logger.scrubID(ocscConv.id), e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
             }
@@ -458,7 +458,7 @@ namespace OCSConnector
                 // escalating to conference should happen before adding participants
                 conv.EndEscalateToConference(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants escalation to conference of conversation {0} of {1} has completed successfully",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri);
 
@@ -468,7 +468,7 @@ namespace OCSConnector
                     conv );
             }
             catch (Exception e) {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants escalation to conference of conversation {0} of {1} failed: {2}: {3}, inner exception: {4}",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
                 sendConferenceCallFailed(ipo, e);
@@ -483,7 +483,7 @@ namespace OCSConnector
 
             // This line runs before EndInviteRemoteParticipants, so RemoteParticipants shows the
             // roster as it was before the invite outcome is known.
-            if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+            if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                 "Invite participants completed. Conversation = {0}, LocalParticipant.Uri = {1}, RemoteParticipants = {2}",
                 Logger.scrubID(conv.Id), conv.LocalParticipant.Uri, RtcRequestHandler.formatForConsoleWrite(conv.RemoteParticipants));
 
@@ -491,13 +491,13 @@ namespace OCSConnector
             {
                 conv.EndInviteRemoteParticipants(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants to conversation {0} of {1} has completed successfully.",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri);
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Invite participants to conversation {0} of {1} failed: {2}: {3}, inner exception: {4}",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri, e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
             }
@@ -524,7 +524,7 @@ namespace OCSConnector
                 (JsonMethodParams_acceptImCall)JsonUtil.deserializeFromJsonString(
                     jsonParams, typeof(JsonMethodParams_acceptImCall));
 
-            if (Logger.logLevel >= 6) Logger.logDev(
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(
                 MethodBase.GetCurrentMethod(),
                 "Received request to accept IM call with parameters sipUri={0}, reqId={1}, conversationId={2}, autoAccept={3}",
                 mParams.sipUri, mParams.reqId, Logger.scrubID(mParams.conversationId), mParams.autoAccept
@@ -542,7 +542,7 @@ namespace OCSConnector
             OcscConversation ocscConv = RtcRequestHandler.Instance.getCachedOcscConversation(mParams.sipUri, mParams.conversationId);
             if (ocscConv == null)
             {
-                if (Logger.logLevel >= 2) Logger.logWarning(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.WARNING_LEVEL) Logger.logWarning(MethodBase.GetCurrentMethod(),
                     "Accept IM call for {0} failed because conversation {1} could not be found",
                     mParams.sipUri, Logger.scrubID(mParams.conversationId));
 
@@ -556,7 +556,7 @@ namespace OCSConnector
                 InstantMessagingCall imCall = ocscConv.instantMessagingCall;
                 try
                 {
-                    if (Logger.logLevel >= 6) Logger.logDev(
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(
                         MethodBase.GetCurrentMethod(),
                         "Accept IM call for sipUri={0}, reqId={1}, conversationId={2}, is in state={3}",
                         mParams.sipUri, mParams.reqId, Logger.scrubID(mParams.conversationId), imCall.State);
@@ -572,13 +572,13 @@ namespace OCSConnector
                 }
                 catch (InvalidOperationException e)
                 {
-                    if (Logger.logLevel >= 6) Logger.logDev(MethodBase.GetCurrentMethod(),
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(MethodBase.GetCurrentMethod(),
                         "Accept IM call for {0} failed: {1}: {2}, inner exception: {3}",
                         uep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
                 }
                 catch (Exception e)
                 {
-                    if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                    if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "Accept IM call for {0} failed: {1}: {2}, inner exception: {3}",
                         uep.OwnerUri, e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
                 }
@@ -600,12 +600,12 @@ namespace OCSConnector
                 imCall.Flow.MessageReceived += new EventHandler<InstantMessageReceivedEventArgs>(ocscConv.InstantMessagingFlow_MessageReceived);
                 imCall.Flow.RemoteComposingStateChanged += new EventHandler<ComposingStateChangedEventArgs>(ocscConv.InstantMessagingFlow_RemoteComposingStateChanged);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Call for conversation {0} of {1} has been accepted.",
                     Logger.scrubID(imCall.Conversation.Id), imCall.Conversation.LocalParticipant.Uri);
             }
             catch (Exception e) {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Accept IM call for {0} failed: {1}: {2}, inner exception: {3}",
                     imCall.Conversation.LocalParticipant.Uri, e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
             }
@@ -632,7 +632,7 @@ namespace OCSConnector
                 (JsonMethodParams_endConversation)JsonUtil.deserializeFromJsonString(
                     jsonParams, typeof(JsonMethodParams_endConversation));
 
-            if (Logger.logLevel >= 6) Logger.logDev(
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(
                 MethodBase.GetCurrentMethod(),
                 "Received request to leave conversation with parameters sipUri={0}, reqId={1}, conversationId={2}",
                 mParams.sipUri, mParams.reqId, Logger.scrubID(mParams.conversationId)
@@ -647,7 +647,7 @@ namespace OCSConnector
             OcscConversation ocscConv = RtcRequestHandler.Instance.getCachedOcscConversation(mParams.sipUri, mParams.conversationId);
             if (ocscConv == null)
             {
-                if (Logger.logLevel >= 2) Logger.logWarning(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.WARNING_LEVEL) Logger.logWarning(MethodBase.GetCurrentMethod(),
                     "Leave conversation for {0} failed because conversation {1} could not be found",
                     mParams.sipUri, Logger.scrubID(mParams.conversationId) );
 
@@ -686,7 +686,7 @@ namespace OCSConnector
             // remove stored conversation instance after call and conversation are terminated
             RtcRequestHandler.Instance.removeCachedOcscConversation(ocscConv.conversation.LocalParticipant.Uri, ocscConv.id);
 
-            if (Logger.isLogEnabled(4) && Logger.isVerboseEnabled(2)) Logger.logDebug(
+            if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && Logger.isVerboseEnabled(Logger.VERBOSE_MEDIUM)) Logger.logDebug(
                 MethodBase.GetCurrentMethod(),
                 "Conversation {0} of {1} has been terminated.",
                 Logger.scrubID(ocscConv.id), ocscConv.conversation.LocalParticipant.Uri );
@@ -742,7 +742,7 @@ namespace OCSConnector
         {
             Conversation conv = sender as Conversation;
 
-            if (Logger.logLevel >= 6) Logger.logDev(MethodBase.GetCurrentMethod(),
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(MethodBase.GetCurrentMethod(),
                 "Conversation {0} owned by {1}: Added participants: {2}, Removed participants: {3}",
                 Logger.scrubID(conv.Id), conv.Endpoint.OwnerUri,
                 RtcRequestHandler.formatForConsoleWrite(args.Added),
@@ -775,7 +775,7 @@ namespace OCSConnector
         {
             InstantMessagingCall imCall = e.Call;
 
-            if (Logger.logLevel >= 4) Logger.logDebug(
+            if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(
                 MethodBase.GetCurrentMethod(),
                 "Conversation {0}, {1} received incoming call from {2}, toast={3}",
                 Logger.scrubID(imCall.Conversation.Id),
@@ -814,7 +814,7 @@ namespace OCSConnector
         {
             Conversation conv = sender as Conversation;
 
-            if (Logger.logLevel >= 6) Logger.logDev(
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL) Logger.logDev(
                 MethodBase.GetCurrentMethod(),
                 "{0} has been requested to escalate conversation {1} to conference",
                 conv.Endpoint.OwnerUri, Logger.scrubID(conv.Id) );
@@ -827,7 +827,7 @@ namespace OCSConnector
                     conv );
             }
             catch (Exception e) {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "{0} failed to join {1} conference: {2}: {3}, inner exception: {4}",
                     conv.LocalParticipant.Uri, Logger.scrubID(conv.Id),
                     e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
@@ -842,7 +842,7 @@ namespace OCSConnector
             {
                 conv.ConferenceSession.EndJoin(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "{0} successfully joined {1} conference", Logger.scrubID(conv.Id), conv.LocalParticipant.Uri);
 
                 conv.BeginEscalateToConference(
@@ -851,7 +851,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "{0} failed to join {1} conference: {2}: {3}, inner exception: {4}",
                         conv.LocalParticipant.Uri, Logger.scrubID(conv.Id),
                         e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
@@ -866,7 +866,7 @@ namespace OCSConnector
             {
                 conv.EndEscalateToConference(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "{0} successfully escalated {1} to conference", Logger.scrubID(conv.Id), conv.LocalParticipant.Uri);
 
                 // remove handler potentially added in call received, then add it
@@ -883,7 +883,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "{0} failed to escalate {1} to conference: {2}: {3}, inner exception: {4}",
                         conv.LocalParticipant.Uri, Logger.scrubID(conv.Id),
                         e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
@@ -899,7 +899,7 @@ namespace OCSConnector
             UserEndpoint uep = sender as UserEndpoint;
             ConferenceInvitation inv = inviteEventArgs.Invitation;
             
-            if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+            if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                 "{0} received a conference invitation from {1}. IsImmediateAutoAcceptNeeded = {2}",
                 uep.OwnerUri, inviteEventArgs.RemoteParticipant.Uri, inv.IsImmediateAutoAcceptNeeded );
 
@@ -931,7 +931,7 @@ namespace OCSConnector
                     }
                     catch (Exception e)
                     {
-                        if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                        if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                             "{0} failed to autoaccept {1} conference: {2}: {3}, inner exception: {4}",
                             uep.OwnerUri, Logger.scrubID(inv.Conversation.Id),
                             e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
@@ -947,7 +947,7 @@ namespace OCSConnector
             }
             else
             {
-                if (Logger.logLevel >= 2) Logger.logWarning(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.WARNING_LEVEL) Logger.logWarning(MethodBase.GetCurrentMethod(),
                     "An invitation for {0} to join a conference that does not support messaging " + 
                     "was received from {1}. Message is the only modality supported by this server.",
                     inv.Conversation.LocalParticipant.Uri, inviteEventArgs.RemoteParticipant.Uri);
@@ -962,7 +962,7 @@ namespace OCSConnector
         {
             ConferenceInvitation conferenceInvitation = sender as ConferenceInvitation;
 
-            if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+            if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
              "AutoAcceptNeeded event received. There is no implementation for this scenario. ConferenceUri={0}, conversation={1}",
              conferenceInvitation.ConferenceUri, Logger.scrubID(conferenceInvitation.Conversation.Id));
 
@@ -994,7 +994,7 @@ namespace OCSConnector
                 imCall.StateChanged += ocscConv.InstantMessagingCall_StateChanged;
                 imCall.InstantMessagingFlowConfigurationRequested += ocscConv.instantMessagingCall_FlowConfigurationRequested;
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Conference autoaccept by {0} in conversation {1} completed",
                     inv.Conversation.LocalParticipant.Uri, Logger.scrubID(inv.Conversation.Id) );
 
@@ -1005,7 +1005,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Conference accept for {0} failed: {1}: {2}, inner exception: {3}",
                     inv.Conversation.LocalParticipant.Uri, e.GetType(), e.Message, (e.InnerException == null) ? "none" : e.InnerException.Message);
             }
@@ -1021,7 +1021,7 @@ namespace OCSConnector
             {
                 conv.ConferenceSession.EndJoin(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Conference join to conversation {0} by {1} has completed successfully.",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri );
 
@@ -1030,7 +1030,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Conference join to conversation {0} by {1} failed: {2}: {3}, inner exception: {4}",
                     Logger.scrubID(conv.Id), conv.LocalParticipant.Uri, e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
             }
@@ -1054,7 +1054,7 @@ namespace OCSConnector
             {
                 ocscConv.instantMessagingCall.EndEstablish(result);
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "The call in conversation {0} is now in the Established state", Logger.scrubID(ocscConv.id));
 
                 // send event containing conference invite
@@ -1087,7 +1087,7 @@ namespace OCSConnector
                     responseText = e.ResponseData.ResponseText;
                 }
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Call in conversation {0} failed: {1}: {2}, responseCode={3}, responseText={4}",
                     Logger.scrubID(ocscConv.id), e.GetType(), e.Message, responseCode, responseText);
             }
@@ -1095,7 +1095,7 @@ namespace OCSConnector
             {
                 escapingException = e;
 
-                if (Logger.logLevel >= 4) Logger.logDebug(MethodBase.GetCurrentMethod(),
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL) Logger.logDebug(MethodBase.GetCurrentMethod(),
                     "Call in conversation {0} failed: {1}: {2}, inner exception: {3}",
                     Logger.scrubID(ocscConv.id), e.GetType(), e.Message, ( e.InnerException == null ) ? "none" : e.InnerException.Message);
             }

@@ -191,7 +191,7 @@ namespace OCSConnector
         public string addContact(string jsonParams)
         {
             JsonMethodParams_addContact jsonObject = (JsonMethodParams_addContact)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_addContact));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to add contact with parameters sipUri={0}, reqId={1}, contactUri={2}, isSubscribed={3}, groupIds={4}", jsonObject.sipUri, jsonObject.reqId, jsonObject.contactUri, jsonObject.isSubscribed, RtcRequestHandler.formatForConsoleWrite(jsonObject.groupIds));
             JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -228,7 +228,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), operationDescription + " for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -242,12 +242,12 @@ namespace OCSConnector
             try
             {
                 contactGroupServices.EndAddContact(asyncResult);
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Add contact for {0} completed: ", contactGroupServices.SubscriberEndpoint.OwnerUri);
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Add contact for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -259,12 +259,12 @@ namespace OCSConnector
             {
                 RemotePresence remotePresence = endpoint.RemotePresence;
                 remotePresence.EndRemoveTarget(result);
-                if (Logger.logLevel >= LogLevel.devDebug)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Remove subscription to remote user presence completed for {0}: ", endpoint.OwnerUri);
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Remove subscription to remote user presence failed for {0}: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -276,12 +276,12 @@ namespace OCSConnector
             {
                 RemotePresence remotePresence = endpoint.RemotePresence;
                 remotePresence.EndAddTargets(result);
-                if (Logger.logLevel >= LogLevel.devDebug)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Subscribe to remote user presence completed for {0}: ", endpoint.OwnerUri);
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Subscribe to remote user presence failed for {0}: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -292,12 +292,12 @@ namespace OCSConnector
             try
             {
                 endpoint.RemotePresence.EndPresenceQuery(asyncResult);
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Presence query for {0} completed", endpoint.OwnerUri);
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Presence query for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -315,7 +315,7 @@ namespace OCSConnector
         public string updateContact(string jsonParams)
         {
             JsonMethodParams_updateContact jsonObject = (JsonMethodParams_updateContact)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_updateContact));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to update contact with parameters sipUri={0}, reqId={1}, contactUri={2}, isSubscribed={3}, alertEnabled={4}, groupIds={5}", jsonObject.sipUri, jsonObject.reqId, jsonObject.contactUri, jsonObject.isSubscribed, jsonObject.alertEnabled, RtcRequestHandler.formatForConsoleWrite(jsonObject.groupIds));
             JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -338,7 +338,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Update contact for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -360,7 +360,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Update contact for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -375,7 +375,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Update contact for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -393,7 +393,7 @@ namespace OCSConnector
         public string removeContact(string jsonParams)
         {
             JsonMethodParams_removeContact jsonObject = (JsonMethodParams_removeContact)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_removeContact));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to remove contact invoked with parameters sipUri={0}, reqId={1}, contactId={2}", jsonObject.sipUri, jsonObject.reqId, jsonObject.contactUri );
                 JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -407,7 +407,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Delete contact for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -424,7 +424,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Delete contact for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -442,7 +442,7 @@ namespace OCSConnector
         public string addGroup(string jsonParams)
         {
             JsonMethodParams_addGroup jsonObject = (JsonMethodParams_addGroup)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_addGroup));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to add group with parameters sipUri={0}, reqId={1}, groupName={2}", jsonObject.sipUri, jsonObject.reqId, jsonObject.groupName);
                 JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -456,7 +456,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Add group for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -473,7 +473,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Add group for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -491,7 +491,7 @@ namespace OCSConnector
         public string removeGroup(string jsonParams)
         {
             JsonMethodParams_removeGroup jsonObject = (JsonMethodParams_removeGroup)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_removeGroup));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to remove group parameters sipUri={0}, reqId={1}, groupId={2}", jsonObject.sipUri, jsonObject.reqId, jsonObject.groupId);
                 JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -505,7 +505,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Delete group for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -522,7 +522,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Delete group for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -540,7 +540,7 @@ namespace OCSConnector
         public string renameGroup(string jsonParams)
         {
             JsonMethodParams_renameGroup jsonObject = (JsonMethodParams_renameGroup)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_renameGroup));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to rename group with parameters sipUri={0}, reqId={1}, groupId={2}, newName={3}", jsonObject.sipUri, jsonObject.reqId, jsonObject.groupId, jsonObject.newName);
             JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -556,7 +556,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Rename group for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -576,7 +576,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Rename group for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -591,7 +591,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Rename group for {0} failed: {1}: {2}, inner exception: {3}", contactGroupServices.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
         }
@@ -611,7 +611,7 @@ namespace OCSConnector
         public string subscribePresence(string jsonParams)
         {
             JsonMethodParams_subscribePresence jsonObject = (JsonMethodParams_subscribePresence)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_subscribePresence));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to subscribe to the presence of a user with parameters sipUri={0}, reqId={1}", jsonObject.sipUri, jsonObject.reqId);
             JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -634,7 +634,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), operationDescription + " for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 
@@ -654,7 +654,7 @@ namespace OCSConnector
         public string unsubscribePresence(string jsonParams)
         {
             JsonMethodParams_unsubscribePresence jsonObject = (JsonMethodParams_unsubscribePresence)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_unsubscribePresence));
-            if (Logger.logLevel >= LogLevel.devDebug)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to unsubscribe from the presence of a user with parameters sipUri={0}, reqId={1}", jsonObject.sipUri, jsonObject.reqId);
             JsonMethodReturnValue_Normal returnValue = new JsonMethodReturnValue_Normal(jsonObject.sipUri, jsonObject.reqId);
             string returnValueJson = JsonUtil.serializeToJsonString(returnValue);
@@ -666,7 +666,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= LogLevel.debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "unsubscribe target for {0} failed: {1}: {2}, inner exception: {3}", endpoint.OwnerUri, e.GetType(), e.Message, e.InnerException == null ? "none" : e.InnerException.Message);
             }
 

@@ -466,7 +466,7 @@ namespace OCSConnector
             // reply and the later endpoint events.
             JsonMethodParams_login jmpCredentials = (JsonMethodParams_login)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_login));
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to login with parameters userName={0}, userDomain={1}, sipUri={2}, availability={3}",
                     jmpCredentials.userName, jmpCredentials.userDomain, jmpCredentials.sipUri, jmpCredentials.availability);
 
@@ -540,7 +540,7 @@ namespace OCSConnector
                     }
                     catch (Exception ex)
                     {
-                        if (Logger.logLevel >= Logger.Priority.Debug)
+                        if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                             Logger.logDebug(MethodBase.GetCurrentMethod(), "There was a problem trying to authenticate the user: " + ex.Message);
                     }
 
@@ -610,7 +610,7 @@ namespace OCSConnector
                                 }
                                 catch (InvalidOperationException ex)
                                 {
-                                    if (Logger.logLevel >= Logger.Priority.Debug)
+                                    if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                                     {
                                         Logger.logDebug(MethodBase.GetCurrentMethod(),
                                             "A User Endpoint for URI: {0} could NOT be established. InvalidOperationException msg: {1}, inner exception: {2}",
@@ -781,7 +781,7 @@ namespace OCSConnector
                     }
                     catch (Exception ex)
                     {
-                        if (Logger.logLevel >= Logger.Priority.Debug)
+                        if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                             Logger.logDebug(MethodBase.GetCurrentMethod(), "There was a exception trying to find the user using resource forest topology logic: " + ex.Message);
 
                         // An exception in one forest clears result, so a partial match from this
@@ -823,7 +823,7 @@ namespace OCSConnector
 
             SipEndpoint sipEndpoint = sender as SipEndpoint;
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "{0} RegistrationStateChangedEvent: State={1}, Reason={2}",
                     sipEndpoint.Uri,
                     regStateChangedEventArgs.State,
@@ -847,7 +847,7 @@ namespace OCSConnector
             if (uep.isLoggingOut())
                 return;
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "{0} LocalEndpointStateChangedEvent: State={1}",
                     uep.OwnerUri,
                     e.State);
@@ -896,7 +896,7 @@ namespace OCSConnector
 
                 ((SipEndpoint)uep.InnerEndpoint).IsEndpointThrottled = false;
                 string uuid = ((SipEndpoint)uep.InnerEndpoint).Uuid;
-                if (Logger.isLogEnabled(Logger.Priority.Debug) && (Logger.isVerboseEnabled(Logger.Priority.Debug_plus)))
+                if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && (Logger.isVerboseEnabled(Logger.VERBOSE_HIGH)))
                     Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "A User Endpoint owned by URI: {0} is now established and registered. EndpointId={1}, SipEndpoint.Uuid={2}",
                         uep.OwnerUri, uep.InnerEndpoint.Id, uuid);
@@ -912,7 +912,7 @@ namespace OCSConnector
                 // establishState is passed through so the subscribe callback can publish the
                 // availability requested at login.
                 lop.BeginSubscribe(PresenceSubscribeCompleted, establishState);
-                if (Logger.isLogEnabled(Logger.Priority.Debug) && (Logger.isVerboseEnabled(Logger.Priority.Debug_plus)))
+                if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && (Logger.isVerboseEnabled(Logger.VERBOSE_HIGH)))
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Beginning the subscription for {0}'s presence notifications.", uep.OwnerUri);
 
                 // Subscribe to the ContactGroup notification
@@ -952,7 +952,7 @@ namespace OCSConnector
             }
             catch (OperationFailureException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Quiet)
+                if (Logger.logLevel >= Logger.WARNING_LEVEL)
                 {
                     Logger.logWarning(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. OperationFailureException msg: {1}, FailureReason: {2}, inner exception: {3}",
@@ -964,7 +964,7 @@ namespace OCSConnector
             }
             catch (RegisterException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. RegisterException msg: {1} ErrorCode={2}, ErrorText={3}, DeregisterReason={4}",
@@ -981,7 +981,7 @@ namespace OCSConnector
             }
             catch (AuthenticationException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. AuthenticationException msg: {1}, inner exception: {2}",
@@ -1029,7 +1029,7 @@ namespace OCSConnector
             }
             catch (OperationTimeoutException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Quiet)
+                if (Logger.logLevel >= Logger.WARNING_LEVEL)
                 {
                     Logger.logWarning(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. OperationTimeoutException msg: {1}, inner exception: {2}",
@@ -1041,7 +1041,7 @@ namespace OCSConnector
             }
             catch (RealTimeException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Quiet)
+                if (Logger.logLevel >= Logger.WARNING_LEVEL)
                 {
                     Logger.logWarning(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. RealTimeException msg: {1}, inner exception: {2}",
@@ -1053,7 +1053,7 @@ namespace OCSConnector
             }
             catch (InvalidOperationException ex_)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(),
                         "A User Endpoint for URI: {0} could NOT be established. InvalidOperationException msg: {1}, inner exception: {2}",
@@ -1094,7 +1094,7 @@ namespace OCSConnector
 
             string uuid = ((SipEndpoint)lop.SubscriberEndpoint.InnerEndpoint).Uuid;
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received {0} presence category notifications for {1}",
                     e.CategoryList.Count, lop.SubscriberEndpoint.OwnerUri);
 
@@ -1135,7 +1135,7 @@ namespace OCSConnector
                     catch (InvalidOperationException ioe)
                     {
                         // Ignore for now, there seams to be a bug with RoamingSelfState that can be handled by making this late-binding catch
-                        if (Logger.logLevel >= Logger.Priority.Quiet)
+                        if (Logger.logLevel >= Logger.WARNING_LEVEL)
                             Logger.logWarning("    InvalidOperationException encountered while processing state data: " + ioe.Message + ", rawXml = " + rawXml);
                         continue;
                     }
@@ -1184,7 +1184,7 @@ namespace OCSConnector
                     }
 
 
-                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                         Logger.logDev("    Availability for {0} received: {1}, activityStr={2}, customActivityStr={3}",
                             lop.SubscriberEndpoint.OwnerUri, availability, activityStr, customActivityStr);
 
@@ -1219,7 +1219,7 @@ namespace OCSConnector
                     {
                         // Ignore for now, there seams to be a bug with RoamingSelfState that can be handled by making this late-binding catch
                         if (rawXml.Contains("aggregateMachineState"))
-                            if (Logger.logLevel >= Logger.Priority.Quiet)
+                            if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                 Logger.logWarning("    InvalidOperationException encountered while processing aggregateMachineState data: " + ioe.Message + ", rawXml = " + rawXml);
                     }
 
@@ -1267,7 +1267,7 @@ namespace OCSConnector
                     catch (InvalidOperationException ioe)
                     {
                         // Ignore for now, there seams to be a bug with RoamingSelfState that can be handled by making this late-binding catch
-                        if (Logger.logLevel >= Logger.Priority.Quiet)
+                        if (Logger.logLevel >= Logger.WARNING_LEVEL)
                             Logger.logWarning("    InvalidOperationException encountered while processing contactCard data: " + ioe.Message + ", rawXml = " + rawXml);
                         continue;
                     }
@@ -1281,12 +1281,12 @@ namespace OCSConnector
                         displayName = cct.identity[0].name.displayName[0].Value.Trim();
                         jsp.displayName = displayName;
 
-                        if (Logger.logLevel >= Logger.Priority.Verbose)
+                        if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                             Logger.logDev("    Display name for {0} received: {1}", lop.SubscriberEndpoint.OwnerUri, displayName);
                     }
                     else
                     {
-                        if (Logger.logLevel >= Logger.Priority.Verbose)
+                        if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                             Logger.logDev("    Display name not found");
                     }
                 }
@@ -1309,7 +1309,7 @@ namespace OCSConnector
                         // Must clear the personal note if it has been removed
                         jsp.personalNote = "";
                         jsp.oofNote = "";
-                        if (Logger.logLevel >= Logger.Priority.Verbose)
+                        if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                             Logger.logDev("    Empty note data for {0} received", lop.SubscriberEndpoint.OwnerUri);
                     }
                     else
@@ -1324,7 +1324,7 @@ namespace OCSConnector
                         catch (InvalidOperationException ioe)
                         {
                             // Ignore for now, there seams to be a bug with RoamingSelfState that can be handled by making this late-binding catch
-                            if (Logger.logLevel >= Logger.Priority.Quiet)
+                            if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                 Logger.logWarning("    InvalidOperationException encountered while processing note data: " + ioe.Message + ", rawXml = " + rawXml);
                             continue;
                         }
@@ -1339,14 +1339,14 @@ namespace OCSConnector
                                 if (nt.body[i].type.ToLower().Equals("personal"))
                                 {
                                     jsp.personalNote = nt.body[i].Value == null ? "" : nt.body[i].Value;
-                                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                         Logger.logDev("    Personal note for {0} received: {1}", lop.SubscriberEndpoint.OwnerUri, jsp.personalNote);
 
                                 }
                                 else if (nt.body[i].type.ToLower().Equals("oof"))
                                 {
                                     jsp.oofNote = nt.body[i].Value == null ? "" : nt.body[i].Value;
-                                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                         Logger.logDev("    OOF note for {0} received: {1}", lop.SubscriberEndpoint.OwnerUri, jsp.oofNote);
                                 }
                             }
@@ -1356,12 +1356,12 @@ namespace OCSConnector
 
                 #endregion process category type "note" and Container "400" (pertaining to the user)
                 else
-                    if (Logger.isLogEnabled(Logger.Priority.Debug) && (Logger.isVerboseEnabled(Logger.Priority.Debug)))
+                    if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && (Logger.isVerboseEnabled(Logger.VERBOSE_ULTRA)))
                         logCategory(MethodBase.GetCurrentMethod(), false, catWithMetaData);
 
             }
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "{0} local endpoint isMostRecentlyActive: {1}", lop.SubscriberEndpoint.OwnerUri, jsp.isMostRecentlyActive);
 
             string jspString = jsp.serializeToJsonString();
@@ -1378,7 +1378,7 @@ namespace OCSConnector
         {
             // Categories are dumped only when the configured log level is exactly 6, independently
             // of the Logger priority checks used elsewhere.
-            if (UcmaProxy.property_logLevel == 6)
+            if (UcmaProxy.property_logLevel == Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 string rawXml = category.CreateInnerDataXml();
                 Logger.logDev(mb, (processed ? "" : "SKIPPED: ") + "Category name: " + category.Name + ", Container id: " + category.ContainerId + ", InstanceId: " + category.InstanceId + ", version: " + category.Version + ", PublishTime: " + category.PublishTime + ", Expires: " + category.Expires + "\n    rawXml=" + rawXml);
@@ -1398,7 +1398,7 @@ namespace OCSConnector
             foreach (ContainerMembership containerMembership in e.ContainerList)
             {
 
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Container " + containerMembership.ContainerId + " contains " + containerMembership.AllowedSubscribers.Count + " subscribers, " +
                         containerMembership.AllowedSipDomains.Count + " domains" +
                         (containerMembership.AllowedSourceNetworks == SourceNetwork.Federated ? ". This is the default container for sourceNetwork=Federated" : "") +
@@ -1425,7 +1425,7 @@ namespace OCSConnector
                         jc_container.members.Add(rtaddr.Uri);
                         s = s + rtaddr.Uri + ", ";
                     }
-                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                         Logger.logDev("    members (AllowedSubscribers): " + s);
                 }
                 jc.containers.Add(jc_container);
@@ -1452,7 +1452,7 @@ namespace OCSConnector
                 JsonEvent_subscribers jc = new JsonEvent_subscribers(lop.SubscriberEndpoint.OwnerUri);
                 foreach (Subscriber subscriber in e.WatcherList)
                 {
-                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                         Logger.logDev(MethodBase.GetCurrentMethod(), "Owner Uri=" + lop.SubscriberEndpoint.OwnerUri + ", Subscriber=" + subscriber.Id + ", acknowledged=" + subscriber.IsAcknowledged);
 
                     // subscriber.Id is sent as the contact URI, together with whether the owner
@@ -1505,7 +1505,7 @@ namespace OCSConnector
             }
             catch (Exception ex)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Presence for URI {0} could NOT be subscribed or published. {1}: {2}, inner exception: {3}",
                         uep.OwnerUri, ex.GetType(), ex.Message, ex.InnerException == null ? "none" : ex.InnerException.Message);
@@ -1523,12 +1523,12 @@ namespace OCSConnector
             {
                 lop.EndPublishPresence(result);
 
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Presence state has been published for {0}", uep.OwnerUri);
             }
             catch (Exception ex)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Presence for URI {0} could NOT be published. {1}: {2}, inner exception: {3}",
                         uep.OwnerUri, ex.GetType(), ex.Message, ex.InnerException == null ? "none" : ex.InnerException.Message);
@@ -1549,7 +1549,7 @@ namespace OCSConnector
             }
             catch (Exception ex)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Contact/group subscription by URI {0} was not successful. {1}: {2}, inner exception: {3}",
                         cgs.SubscriberEndpoint == null ? "unknown" : cgs.SubscriberEndpoint.OwnerUri, ex.GetType(), ex.Message, ex.InnerException == null ? "none" : ex.InnerException.Message);
@@ -1566,10 +1566,10 @@ namespace OCSConnector
             ContactGroupServices cgs = sender as ContactGroupServices;
             string sipUri = cgs.SubscriberEndpoint.OwnerUri;
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Got {0} notification of ContactGroup for {1}",
                     e.IsFullNotification ? "full" : "partial", sipUri);
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Delta Number for this notification for {0} = {1}", sipUri, e.DeltaNumber);
 
             // fullList and deltaNumber are passed through so the client can tell a full contact
@@ -1582,7 +1582,7 @@ namespace OCSConnector
             foreach (NotificationItem<Contact> nic in e.Contacts)
             {
                 string op = mapPublishOperationToString(nic.Operation);
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Contact {0} for {1}: uri = {2}, groupIds = {3}", op, sipUri, nic.Item.Uri, RtcRequestHandler.formatForConsoleWrite(nic.Item.GroupIds));
                 // alertEnabled is true only when the contact extension text contains tag="true"
                 // literally.
@@ -1609,7 +1609,7 @@ namespace OCSConnector
                 catch (ArgumentException) { /* eat this exception, apparently some users don't exist, don't care about logging the exception if one happens */}
                 catch (Exception ex)
                 {
-                    if (Logger.logLevel >= Logger.Priority.Debug)
+                    if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                     {
                         Logger.logDebug(MethodBase.GetCurrentMethod(), "Contact/group add targets by URI {0} was not successful. {1}: {2}, inner exception: {3}",
                             cgs.SubscriberEndpoint == null ? "unknown" : cgs.SubscriberEndpoint.OwnerUri, ex.GetType(), ex.Message, ex.InnerException == null ? "none" : ex.InnerException.Message);
@@ -1623,7 +1623,7 @@ namespace OCSConnector
             {
                 string op = mapPublishOperationToString(nig.Operation);
                 string gd = nig.Item.GroupData;
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Group {0} for {1}: name={2}, groupId={3}, externalUri={4}", op, sipUri, nig.Item.Name, nig.Item.GroupId, gd);
                 // The group's GroupData is sent to the client as externalUri.
                 cge.groups.Add(new JsonEvent_contactGroup.Group(op, nig.Item.Name, nig.Item.GroupId, gd));
@@ -1676,12 +1676,12 @@ namespace OCSConnector
                 RemotePresence rp = le.RemotePresence;
                 rp.EndAddTargets(result);
 
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "subscribe to remote users completed for {0}: ", le.OwnerUri);
             }
             catch (Exception ex)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Subscribe to remote users by URI {0} was not successful. {1}: {2}, inner exception: {3}",
                         le.OwnerUri, ex.GetType(), ex.Message, ex.InnerException == null ? "none" : ex.InnerException.Message);
@@ -1814,7 +1814,7 @@ namespace OCSConnector
         {
             JsonMethodParams_getSelfPresence jmpGetSelfPresence = (JsonMethodParams_getSelfPresence)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_getSelfPresence));
 
-            if (Logger.logLevel >= Logger.Priority.Verbose)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to get self presence sipUri={0}", jmpGetSelfPresence.sipUri);
 
             // In any case set up the return message
@@ -1828,7 +1828,7 @@ namespace OCSConnector
             }
             catch (Exception ex)
             {
-                if (Logger.logLevel >= Logger.Priority.Debug)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(MethodBase.GetCurrentMethod(), "Get self presence for {0} failed: {1}: {2}, inner exception: {3}",
                         jmpGetSelfPresence.sipUri,
@@ -1877,7 +1877,7 @@ namespace OCSConnector
                         catch (InvalidOperationException ioe)
                         {
                             // Ignore for now, there seams to be a bug with RoamingSelfState that can be handled by making this late-binding catch
-                            if (Logger.logLevel >= Logger.Priority.Quiet)
+                            if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                 Logger.logWarning("    InvalidOperationException encountered while processing state data: " + ioe.Message + ", rawXml = " + rawXml);
                             continue;
                         }
@@ -1889,7 +1889,7 @@ namespace OCSConnector
                         JsonEvent_selfPresence jsp = new JsonEvent_selfPresence(uri);
                         jsp.userStateAvailability = availability;
 
-                        if (Logger.logLevel >= Logger.Priority.Verbose)
+                        if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                             Logger.logDev(MethodBase.GetCurrentMethod(), "{0} local endpoint userStateAvailability: {1}", uri, jsp.userStateAvailability);
 
 
@@ -1926,7 +1926,7 @@ namespace OCSConnector
             {
                 string ownerUri = sipUri;
 
-                if (Logger.logLevel >= Logger.Priority.Verbose)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "{0} received {1} notifications", ownerUri, e.Notifications.Count);
 
                 // One userPresence event is written per notification batch, with one User entry
@@ -1935,7 +1935,7 @@ namespace OCSConnector
 
                 foreach (RemotePresentityNotificationData subscriberNotification in e.Notifications)
                 {
-                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                         Logger.logDev(MethodBase.GetCurrentMethod(), "{0} received {1} presence category notifications for target URI: {2}",
                             ownerUri, subscriberNotification.Categories.Count, subscriberNotification.Uri);
 
@@ -1972,7 +1972,7 @@ namespace OCSConnector
                                 }
                                 catch (InvalidOperationException ioe)
                                 {
-                                    if (Logger.logLevel >= Logger.Priority.Quiet)
+                                    if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                         Logger.logWarning("    InvalidOperationException encountered while processing state data: " + ioe.Message + ", rawXml = " + rawXml);
                                     continue;
                                 }
@@ -2041,7 +2041,7 @@ namespace OCSConnector
                                 }
                                 user.location = locationStr;
 
-                                if (Logger.logLevel >= Logger.Priority.Verbose)
+                                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                     Logger.logDev("    {0} received state for presence target {1}: availability={2}, activity={3}, customActivity={4}, location={5}",
                                         ownerUri, subscriberNotification.Uri, availability, activityStr, customActivityStr, locationStr);
 
@@ -2071,7 +2071,7 @@ namespace OCSConnector
                                 }
                                 catch (InvalidOperationException ioe)
                                 {
-                                    if (Logger.logLevel >= Logger.Priority.Quiet)
+                                    if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                         Logger.logWarning("    InvalidOperationException encountered while processing contactCard data: " + ioe.Message + ", rawXml = " + rawXml);
                                     continue;
                                 }
@@ -2084,7 +2084,7 @@ namespace OCSConnector
                                     displayName = cct.identity[0].name.displayName[0].Value.Trim();
                                     user.displayName = displayName;
 
-                                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                         Logger.logDev("    {0} received DisplayName for presence target {1}: {2}", ownerUri, subscriberNotification.Uri, displayName);
 
                                 }
@@ -2115,7 +2115,7 @@ namespace OCSConnector
                                 }
                                 catch (InvalidOperationException ioe)
                                 {
-                                    if (Logger.logLevel >= Logger.Priority.Quiet)
+                                    if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                         Logger.logWarning("    InvalidOperationException encountered while processing contactCard data: " + ioe.Message + ", rawXml = " + rawXml);
                                     continue;
                                 }
@@ -2170,7 +2170,7 @@ namespace OCSConnector
                                     user.personalNote = "";
                                     user.oofNote = "";
 
-                                    if (Logger.logLevel >= Logger.Priority.Verbose)
+                                    if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                         Logger.logDev("    {0} received empty note data for presence target {1}", ownerUri, subscriberNotification.Uri);
                                 }
                                 else
@@ -2184,7 +2184,7 @@ namespace OCSConnector
                                     }
                                     catch (InvalidOperationException ioe)
                                     {
-                                        if (Logger.logLevel >= Logger.Priority.Quiet)
+                                        if (Logger.logLevel >= Logger.WARNING_LEVEL)
                                             Logger.logWarning("    InvalidOperationException encountered while processing note data: " + ioe.Message + ", rawXml = " + rawXml);
                                         continue;
                                     }
@@ -2197,7 +2197,7 @@ namespace OCSConnector
                                             {
                                                 user.personalNote = nt.body[i].Value == null ? "" : nt.body[i].Value;
 
-                                                if (Logger.logLevel >= Logger.Priority.Verbose)
+                                                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                                     Logger.logDev("    {0} received Personal note for presence target {1}: {2}", ownerUri, subscriberNotification.Uri, user.personalNote);
 
                                             }
@@ -2205,7 +2205,7 @@ namespace OCSConnector
                                             {
                                                 user.oofNote = nt.body[i].Value == null ? "" : nt.body[i].Value;
 
-                                                if (Logger.logLevel >= Logger.Priority.Verbose)
+                                                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                                                     Logger.logDev("    {0} received OOF note for presence target {1}: {2}", ownerUri, subscriberNotification.Uri, user.oofNote);
                                             }
                                         }
@@ -2216,7 +2216,7 @@ namespace OCSConnector
 
                             else
                             {
-                                if (Logger.isLogEnabled(Logger.Priority.Debug) && (Logger.isVerboseEnabled(Logger.Priority.Debug)))
+                                if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && (Logger.isVerboseEnabled(Logger.VERBOSE_ULTRA)))
                                     logCategory(MethodBase.GetCurrentMethod(), false, catWithMetaData);
                             }
 

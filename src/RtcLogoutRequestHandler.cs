@@ -54,7 +54,7 @@ namespace OCSConnector
         {
             JsonMethodParams_logout methodParams = (JsonMethodParams_logout)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_logout));
             string sipUri = methodParams.sipUri;
-            if (Logger.logLevel >= Logger.DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 Logger.logDev(MethodBase.GetCurrentMethod(), "Received request to logout with parameters sipUri={0}, reqId={1}", sipUri, methodParams.reqId);
             }

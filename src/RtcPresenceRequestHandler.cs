@@ -64,7 +64,7 @@ namespace OCSConnector
             // The reply is built only from sipUri and reqId before the update is attempted, so it
             // reports success even when the update later fails.
             JsonMethodParams_changeAccessLevel parameters = (JsonMethodParams_changeAccessLevel)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_changeAccessLevel));
-            if (Logger.logLevel >= Logger.DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Received request to change access level with parameters sipUri={0}, reqId={1}, contactUri={2}, oldAccessLevel={3}, newAccessLevel={4}", parameters.sipUri, parameters.reqId, parameters.contactUri, parameters.oldAccessLevel, parameters.newAccessLevel);
             }
@@ -118,7 +118,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Change access level for {0} failed: {1}: {2}, inner exception: {3}",
                                 parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -137,7 +137,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Container update for {0} failed: {1}: {2}, inner exception: {3}",
                                 source.SubscriberEndpoint.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -154,7 +154,7 @@ namespace OCSConnector
         public String acknowledgeSubscriber(String jsonParams)
         {
             JsonMethodParams_acknowledgeSubscriber parameters = (JsonMethodParams_acknowledgeSubscriber)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_acknowledgeSubscriber));
-            if (Logger.logLevel >= Logger.DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Received request to acknowledge subscriber with parameters sipUri={0}, reqId={1}, contactId={2}", parameters.sipUri, parameters.reqId, parameters.contactId);
             }
@@ -171,7 +171,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Acknowledge subscriber for {0} failed: {1}: {2}, inner exception: {3}",
                                 parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -191,14 +191,14 @@ namespace OCSConnector
             }
             catch (PublishSubscribeException e)
             {
-                if (Logger.logLevel >= Logger.DEV)
+                if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                 {
                     Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Acknowledge subscriber for {0} failed: {1}: {2}, inner exception: {3}", ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
                 }
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Acknowledge subscriber for {0} failed: {1}: {2}, inner exception: {3}",
                                 ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -214,7 +214,7 @@ namespace OCSConnector
         public String publishMachineState(String jsonParams)
         {
             JsonMethodParams_publishMachineState parameters = (JsonMethodParams_publishMachineState)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_publishMachineState));
-            if (Logger.logLevel >= Logger.DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Received request to publish machine state with parameters sipUri={0}, reqId={1}, availability={2}",
                     parameters.sipUri, parameters.reqId, parameters.availability);
@@ -251,7 +251,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Publish machine state for {0} failed: {1}: {2}, inner exception: {3}",
                                 parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -267,7 +267,7 @@ namespace OCSConnector
         public String publishBasicSelfPresence(String jsonParams)
         {
             JsonMethodParams_publishBasicSelfPresence parameters = (JsonMethodParams_publishBasicSelfPresence)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_publishBasicSelfPresence));
-            if (Logger.logLevel >= Logger.DEV)
+            if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
             {
                 Logger.logDev(System.Reflection.MethodBase.GetCurrentMethod(), "Received request to publish basic self presence with parameters sipUri={0}, reqId={1}, availability={2}, activity={3}, resetStatus={4}, note={5}",
                     parameters.sipUri, parameters.reqId, parameters.availability, parameters.activity, parameters.resetStatus, parameters.note);
@@ -327,7 +327,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Publish basic self presence for {0} failed: {1}: {2}, inner exception: {3}",
                                 parameters.sipUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));
@@ -350,7 +350,7 @@ namespace OCSConnector
             }
             catch (Exception e)
             {
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Publish presence for {0} failed: {1}: {2}, inner exception: {3}",
                                 ep.OwnerUri, e.GetType(), e.Message, (e.InnerException == null ? "none" : e.InnerException.Message));

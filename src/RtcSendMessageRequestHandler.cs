@@ -215,7 +215,7 @@ namespace OCSConnector
 				else
 				{
 					InstantMessagingCall instantMessagingCall = ocscConversation.instantMessagingCall;
-					if (Logger.isLogEnabled(4) && Logger.isVerboseEnabled(2))
+					if (Logger.isLogEnabled(Logger.DEBUG_LEVEL) && Logger.isVerboseEnabled(Logger.VERBOSE_MEDIUM))
 					{
 						Logger.logDebug(MethodInfo.GetCurrentMethod(), "Sending message in conversation {0} from {1} to {2}: {3}", Logger.scrubID(instantMessagingCall.Conversation.Id), instantMessagingCall.Conversation.LocalParticipant, RtcRequestHandler.formatForConsoleWrite(instantMessagingCall.Conversation.RemoteParticipants), Logger.scrubMsg(msg));
 					}

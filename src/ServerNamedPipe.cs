@@ -58,7 +58,7 @@ namespace OCSConnector
                 connectionWithOtherEndInitialized = pipeServer.IsConnected;
 
                 listen = true;
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "New {0} started", fullPipeName);
                 }
@@ -76,7 +76,7 @@ namespace OCSConnector
                         if (++emptyCount > 10)
                         {
 
-                            if (Logger.logLevel >= Logger.DEBUG)
+                            if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                             {
                                 Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Pipe " + fullPipeName + ": Null spin loop detected");
                             }
@@ -95,7 +95,7 @@ namespace OCSConnector
                     // return the response
                     writePipe(responseJson);
                 }
-                if (Logger.logLevel >= Logger.DEBUG)
+                if (Logger.logLevel >= Logger.DEBUG_LEVEL)
                 {
                     Logger.logDebug(System.Reflection.MethodBase.GetCurrentMethod(), "Pipe {0}: terminated listening", fullPipeName);
                 }
