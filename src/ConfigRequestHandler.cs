@@ -130,7 +130,7 @@ namespace OCSConnector
                 // Reports a failed configuration with code 1 instead of connecting, so the backend
                 // learns the result asynchronously rather than from the
                 // configureConnectorProperties reply.
-                UcmaProxy.getInstance().sendConfigCompleteEvent(1, unsupportedVersionMessage);
+                UcmaProxy.getInstance().sendConfigCompleteEvent(UcmaProxy.ERROR_INVALID_VERSION, unsupportedVersionMessage);
                 }
             }
 

@@ -81,7 +81,7 @@ internal class MasterSlaveHandler {
         } while (!this.parentProcess.HasExited);
 
         parentProcessAlive = false;
-        RtcShutdownHandler.Instance.cleanup(5);
+        RtcShutdownHandler.Instance.cleanup(RtcShutdownHandler.STATUS_SELF_KILLED);
     }
     /// <summary>
     /// Starts the monitor in the background

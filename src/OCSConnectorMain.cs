@@ -821,18 +821,16 @@ namespace OCSConnector
 
             switch (cmd) {
                 case Command.SERVICE_SHUTDOWN:
-                    // The numeric argument identifies the shutdown cause to the handler. Its
-                    // meaning is defined there.
-                    RtcShutdownHandler.Instance.cleanup(1);
+                    RtcShutdownHandler.Instance.cleanup(RtcShutdownHandler.STATUS_SERVICE_SHUTDOWN);
                     break;
                 case Command.HA_SHUTDOWN:
-                    RtcShutdownHandler.Instance.cleanup(2);
+                    RtcShutdownHandler.Instance.cleanup(RtcShutdownHandler.STATUS_HA_SHUTDOWN);
                     break;
                 case Command.BCS_SHUTDOWN_HOOK:
-                    RtcShutdownHandler.Instance.cleanup(3);
+                    RtcShutdownHandler.Instance.cleanup(RtcShutdownHandler.STATUS_BCS_SHUTDOWN_HOOK);
                     break;
                 case Command.HEARTBEAT_RELATED_SHUTDOWN:
-                    RtcShutdownHandler.Instance.cleanup(4);
+                    RtcShutdownHandler.Instance.cleanup(RtcShutdownHandler.STATUS_HEARTBEAT_RELATED_SHUTDOWN);
                     break;
             }
             // This waits for EndPlatformShutdown. If the platform exits the process instead, this

@@ -178,23 +178,23 @@ namespace OCSConnector
             String reasonText;
             switch (reason)
             {
-                case 1:
+                case STATUS_SERVICE_SHUTDOWN:
                     reasonText = "due to BCS service stop ";
                     reasonStatus = reason;
                     break;
-                case 2:
+                case STATUS_HA_SHUTDOWN:
                     reasonText = "due to BCS service HA event ";
                     reasonStatus = reason;
                     break;
-                case 3:
+                case STATUS_BCS_SHUTDOWN_HOOK:
                     reasonText = "due to BCS process Ctrl-C event ";
                     reasonStatus = reason;
                     break;
-                case 4:
+                case STATUS_HEARTBEAT_RELATED_SHUTDOWN:
                     reasonText = "due to heartbeat problem ";
                     reasonStatus = reason;
                     break;
-                case 5:
+                case STATUS_SELF_KILLED:
                     reasonText = "due to parent process termination ";
                     reasonStatus = reason;
                     break;
