@@ -18,9 +18,9 @@ namespace OCSConnector
         /// </summary>
         internal static Object deserializeFromJsonString(String jsonText, Type targetObjectType)
         {
-            MemoryStream stream1 = new MemoryStream(Encoding.Unicode.GetBytes(jsonText));
+            MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(jsonText));
             DataContractJsonSerializer ser = new DataContractJsonSerializer(targetObjectType);
-            Object obj = ser.ReadObject(stream1);
+            Object obj = ser.ReadObject(stream);
 
             return obj;
         }
@@ -31,13 +31,13 @@ namespace OCSConnector
         /// </summary>
         internal static String serializeToJsonString(this Object obj)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(obj.GetType());
-            ser.WriteObject(stream1, obj);
+            ser.WriteObject(stream, obj);
             // Rewinding is required, otherwise ReadToEnd starts at the end of the written data and
             // returns an empty string.
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream);
 
             return sr.ReadToEnd();
         }
@@ -79,9 +79,9 @@ namespace OCSConnector
                 int reqIdTokenPos = methodParams.IndexOf(reqIdToken);
                 // Skips only the colon, so "reqId":42, gives 42; a trailing member without a comma
                 // makes Substring throw and reqId stays 0.
-                int sipReqIdStart = reqIdTokenPos + reqIdToken.Length + 1;
-                int sipReqIdEnd = methodParams.IndexOf(",", sipReqIdStart);
-                String reqIdStr = methodParams.Substring(sipReqIdStart, sipReqIdEnd - sipReqIdStart);
+                int reqIdStart = reqIdTokenPos + reqIdToken.Length + 1;
+                int reqIdEnd = methodParams.IndexOf(",", reqIdStart);
+                String reqIdStr = methodParams.Substring(reqIdStart, reqIdEnd - reqIdStart);
                 reqId = int.Parse(reqIdStr);
             }
             catch (Exception)

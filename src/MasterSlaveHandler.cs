@@ -95,9 +95,9 @@ internal class MasterSlaveHandler {
                 parentProcess = Process.GetProcessById(parentProcessId);
                 if (parentProcess != null) {
                     parentMonitorIntervalMs = monitorIntervalMs;
-                    Thread myThread = new Thread(monitorParent);
-                    myThread.IsBackground = true;
-                    myThread.Start();
+                    Thread monitorThread = new Thread(monitorParent);
+                    monitorThread.IsBackground = true;
+                    monitorThread.Start();
                 }
             } catch(Exception ex) {
                 Logger.logWarning("Cannot start monitoring parent process " + ex.Message);
@@ -114,7 +114,7 @@ internal class MasterSlaveHandler {
     /// Checks if the monitored parent process is alive.
     /// </summary>
     /// <returns>true or false</returns>
-    public bool isParentProceesAlive() {
+    public bool isParentProcessAlive() {
         return parentProcessAlive;
     }
 

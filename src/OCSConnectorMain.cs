@@ -52,52 +52,52 @@ namespace OCSConnector
 
         internal static void logError(MethodBase mb, String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.ERROR_LEVEL, mb, formatMsg, args);
+            Logger.logMsg(Logger.ERROR_LEVEL, mb, formatMsg, args);
         }
 
         internal static void logWarning(MethodBase mb, String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.WARNING_LEVEL, mb, formatMsg, args);
+            Logger.logMsg(Logger.WARNING_LEVEL, mb, formatMsg, args);
         }
 
         internal static void logInfo(MethodBase mb, String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.INFO_LEVEL, mb, formatMsg, args);
+            Logger.logMsg(Logger.INFO_LEVEL, mb, formatMsg, args);
         }
 
         internal static void logDebug(MethodBase mb, String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.DEBUG_LEVEL, mb, formatMsg, args);
+            Logger.logMsg(Logger.DEBUG_LEVEL, mb, formatMsg, args);
         }
 
         internal static void logDev(MethodBase mb, String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.DEVELOPER_DEBUG_LEVEL, mb, formatMsg, args);
+            Logger.logMsg(Logger.DEVELOPER_DEBUG_LEVEL, mb, formatMsg, args);
         }
 
         internal static void logError(String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.ERROR_LEVEL, null, formatMsg, args);
+            Logger.logMsg(Logger.ERROR_LEVEL, null, formatMsg, args);
         }
 
         internal static void logWarning(String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.WARNING_LEVEL, null, formatMsg, args);
+            Logger.logMsg(Logger.WARNING_LEVEL, null, formatMsg, args);
         }
 
         internal static void logInfo(String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.INFO_LEVEL, null, formatMsg, args);
+            Logger.logMsg(Logger.INFO_LEVEL, null, formatMsg, args);
         }
 
         internal static void logDebug(String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.DEBUG_LEVEL, null, formatMsg, args);
+            Logger.logMsg(Logger.DEBUG_LEVEL, null, formatMsg, args);
         }
 
         internal static void logDev(String formatMsg, params Object[] args)
         {
-            Logger.logMsg0(Logger.DEVELOPER_DEBUG_LEVEL, null, formatMsg, args);
+            Logger.logMsg(Logger.DEVELOPER_DEBUG_LEVEL, null, formatMsg, args);
         }
 
 
@@ -109,7 +109,7 @@ namespace OCSConnector
         /// All message are logged here so that the message is picked up by the parent process.
         /// Do NOT replace the calls here with a call to a logging component without some testing with the parent process looking for the msg format, for example, the leading level digit.
         /// </summary>
-        private static void logMsg0(Int32 logLevel, MethodBase mb, String msg, params Object[] args)
+        private static void logMsg(Int32 logLevel, MethodBase mb, String msg, params Object[] args)
         {
             // The threshold is UcmaProxy.property_logLevel (default 9), not Logger.logLevel, so
             // with the defaults every level from 1 to 6 is written.
@@ -581,7 +581,7 @@ namespace OCSConnector
 
                     if (provisionedService != null) {
                         X509Certificate2Collection certificateCandidates = getLocalCertificateCandidates(property_imsubtype);
-                        Boolean foundMatchingCert = false;
+                        Boolean certificateTried = false;
                         // The first certificate that yields a platform wins. A later success after
                         // an earlier TlsFailureException resets status to OK.
                         foreach (X509Certificate2 certificate in certificateCandidates) {
@@ -607,14 +607,11 @@ namespace OCSConnector
                                 Logger.logInfo(MethodBase.GetCurrentMethod(), "Set RealTimeServerTlsConnectionManager DefaultMaximumNumberOfConnectionsPerPool=" + property_ocsConnectionPoolSize);
 
                                 status = OK;
-                                foundMatchingCert = true;
+                                certificateTried = true;
                                 break;
                             }
                             catch (TlsFailureException tfe) {
-                                // This flag means a certificate was tried, not that one matched,
-                                // so the reported error is the TLS failure rather than "no
-                                // certificates".
-                                foundMatchingCert = true;   // causes TLS failure status to be returned rather than "no certificates found..."
+                                certificateTried = true;   // causes TLS failure status to be returned rather than "no certificates found..."
                                 status = ERROR_TLS;
                                 statusDescription = "TlsFailureException: " + tfe.Message + ", ErrorCode=" + tfe.ErrorCode + ", FailureReason = " + tfe.FailureReason +
                                     (tfe.InnerException == null ? "" : ", InnerException" + tfe.InnerException.Message);
@@ -625,7 +622,7 @@ namespace OCSConnector
                             Logger.logError(MethodBase.GetCurrentMethod(), statusDescription);
                             throw new Exception(statusDescription);
                         }
-                        if (!foundMatchingCert) {
+                        if (!certificateTried) {
                             statusDescription = "No certificates were found matching the required criteria";
                             InitializationLog.Instance.write("No certificates were found matching the required criteria");
                             Logger.logError(MethodBase.GetCurrentMethod(), statusDescription);
@@ -713,8 +710,8 @@ namespace OCSConnector
             X509Store store = null;
             X509Certificate2Collection foundCerts = new X509Certificate2Collection();
             X509Certificate2Collection matchedCerts = new X509Certificate2Collection();
-            X509Extension ocsExtension = null;
-            X509Extension ocsExtension2 = null;
+            X509Extension ekuExtension = null;
+            X509Extension sanExtension = null;
 
             try {
                 // Only the LocalMachine personal store is searched. The final true argument in
@@ -725,10 +722,10 @@ namespace OCSConnector
                     foundCerts = store.Certificates.Find(X509FindType.FindBySubjectName,
                         Dns.GetHostEntry("localhost").HostName, true);
                     foreach (X509Certificate2 x509 in foundCerts) {
-                        ocsExtension = x509.Extensions["Enhanced Key Usage"];
+                        ekuExtension = x509.Extensions["Enhanced Key Usage"];
                         // This text check depends on the English display name of the EKU. The same
                         // applies to the SAN check below.
-                        if (ocsExtension != null && ocsExtension.Format(false).ToLower().Contains("server authentication")) {
+                        if (ekuExtension != null && ekuExtension.Format(false).ToLower().Contains("server authentication")) {
                             matchedCerts.Add(x509);
                         }
                     }
@@ -737,14 +734,14 @@ namespace OCSConnector
                     foundCerts = store.Certificates.Find(X509FindType.FindBySubjectName,
                         property_ocsHost, true);
                     foreach (X509Certificate2 x509 in foundCerts) {
-                        ocsExtension = x509.Extensions["Enhanced Key Usage"];
-                        if (ocsExtension != null && ocsExtension.Format(false).ToLower().Contains("server authentication")) {
-                            ocsExtension2 = x509.Extensions["Subject Alternative Name"];
+                        ekuExtension = x509.Extensions["Enhanced Key Usage"];
+                        if (ekuExtension != null && ekuExtension.Format(false).ToLower().Contains("server authentication")) {
+                            sanExtension = x509.Extensions["Subject Alternative Name"];
                             // For Lync both host names must appear in the SAN. A plain substring
                             // match is used, so a longer name containing the host would also pass.
-                            if (ocsExtension2 != null
-                                    && ocsExtension2.Format(false).ToLower().Contains(property_ocsHost.ToLower())
-                                    && ocsExtension2.Format(false).ToLower().Contains(Dns.GetHostEntry("localhost").HostName.ToLower())) {
+                            if (sanExtension != null
+                                    && sanExtension.Format(false).ToLower().Contains(property_ocsHost.ToLower())
+                                    && sanExtension.Format(false).ToLower().Contains(Dns.GetHostEntry("localhost").HostName.ToLower())) {
                                 matchedCerts.Add(x509);
                             }
                         }
@@ -914,7 +911,7 @@ namespace OCSConnector
                 InitializationLog.Instance.close();
                 Environment.Exit(1);
             } else {
-                if (MasterSlaveHandler.Instance.isParentProceesAlive()) {
+                if (MasterSlaveHandler.Instance.isParentProcessAlive()) {
                     Logger.logInfo(MethodBase.GetCurrentMethod(), "The UCMA collaboration platform is now shutdown.");
                     RtcShutdownHandler.Instance.resetStatus();
                     // The shutdown status is reset and SHUTDOWN_COMPLETE is printed before Main is

@@ -37,16 +37,16 @@ namespace OCSConnector
 		    {
 		        if (Logger.logLevel >= Logger.ERROR_LEVEL)
 		        {
-		            MethodBase methodName = System.Reflection.MethodBase.GetCurrentMethod();
-		            Logger.logError(methodName, "Dispatch of '" + Logger.scrubRequest(request) + "' failed with exception: " + ex.Message + " - " + (ex.InnerException != null ? ex.InnerException.Message + ex.InnerException.StackTrace : "no further information on cause"));
+		            MethodBase me = System.Reflection.MethodBase.GetCurrentMethod();
+		            Logger.logError(me, "Dispatch of '" + Logger.scrubRequest(request) + "' failed with exception: " + ex.Message + " - " + (ex.InnerException != null ? ex.InnerException.Message + ex.InnerException.StackTrace : "no further information on cause"));
 		        }
 
-		        string interactionId = null;
-		        int convAgentAddress = 0;
+		        string sipUri = null;
+		        int reqId = 0;
 
-		        if (jsonMethodObj != null) JsonUtil.extractIds(jsonMethodObj.methodParams, out interactionId, out convAgentAddress);
+		        if (jsonMethodObj != null) JsonUtil.extractIds(jsonMethodObj.methodParams, out sipUri, out reqId);
 				JsonMethodException_Base exception = new JsonMethodException_Base(
-                        interactionId, convAgentAddress,
+                        sipUri, reqId,
 					"MethodInvocationException", 1,
 					ex.Message + " - " + (ex.InnerException != null ? ex.InnerException.Message : "no further information on cause"));
 				returnValue = JsonUtil.serializeToJsonString(exception);
@@ -65,7 +65,7 @@ namespace OCSConnector
         private RtcRequestHandler() 
         {
             userEndpointsTable = new Hashtable();
-            userEndpointsTableSynched = Hashtable.Synchronized(userEndpointsTable);
+            userEndpointsTableSynced = Hashtable.Synchronized(userEndpointsTable);
 
             ocscConversationsTable = new Hashtable();
             ocscConversationsTableSynced = Hashtable.Synchronized(ocscConversationsTable);
@@ -329,7 +329,7 @@ namespace OCSConnector
         /// </summary>
         internal void addCachedUserEndPoint(string uri, ExtUserEndpoint userEndpoint)
         {
-            userEndpointsTableSynched.Add(uri, userEndpoint);
+            userEndpointsTableSynced.Add(uri, userEndpoint);
         }
 
         /// <summary>
@@ -538,7 +538,7 @@ namespace OCSConnector
         /// <returns>The number of endpoints in use</returns>
         public int getNumberOfUserEndpoints()
         {
-            return (userEndpointsTableSynched.Count);
+            return (userEndpointsTableSynced.Count);
         }
 
 
@@ -547,7 +547,7 @@ namespace OCSConnector
         private static Object syncRoot = new Object();
 
         private Hashtable userEndpointsTable;
-        private Hashtable userEndpointsTableSynched;
+        private Hashtable userEndpointsTableSynced;
 
         private Hashtable ocscConversationsTable;
         private Hashtable ocscConversationsTableSynced;

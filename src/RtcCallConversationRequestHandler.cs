@@ -125,13 +125,13 @@ namespace OCSConnector
             /// Async state for the schedule step. csi is kept with the request data and is not read
             /// again by the completion callbacks.
             /// </summary>
-            public InviteParticipantsOperation inviteParticpants { get; private set; }
+            public InviteParticipantsOperation inviteParticipants { get; private set; }
             public string sipUri { get; private set; }
             public ConferenceScheduleInformation csi { get; private set; }
 
-            public ScheduleConferenceOperation(InviteParticipantsOperation inviteParticpants, string sipUri, ConferenceScheduleInformation csi)
+            public ScheduleConferenceOperation(InviteParticipantsOperation inviteParticipants, string sipUri, ConferenceScheduleInformation csi)
             {
-                this.inviteParticpants = inviteParticpants;
+                this.inviteParticipants = inviteParticipants;
                 this.sipUri = sipUri;
                 this.csi = csi;
             }
@@ -209,10 +209,10 @@ namespace OCSConnector
                         "Invite participants for {0} failed because conversation {1} could not be found",
                         mParams.sipUri, Logger.scrubID(mParams.conversationId) );
 
-                    JsonMethodException_Base j2 = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
+                    JsonMethodException_Base jmexb = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
                         "InvalidConversationException", 2,
                         "conversationId not found");
-                    jsonRetStr = JsonUtil.serializeToJsonString(j2);
+                    jsonRetStr = JsonUtil.serializeToJsonString(jmexb);
                 }
             }
             // The value sent back as conferenceState. It is 1 only when the conversation is
@@ -293,7 +293,7 @@ namespace OCSConnector
             ScheduleConferenceOperation sco = result.AsyncState as ScheduleConferenceOperation;
             // AsyncState is cast with "as" and used without a null check, so this callback must
             // only be registered with a ScheduleConferenceOperation as its state.
-            InviteParticipantsOperation ipo = sco.inviteParticpants;
+            InviteParticipantsOperation ipo = sco.inviteParticipants;
 
             UserEndpoint uep = RtcRequestHandler.Instance.getCachedUserEndpoint( sco.sipUri );
 
@@ -546,10 +546,10 @@ namespace OCSConnector
                     "Accept IM call for {0} failed because conversation {1} could not be found",
                     mParams.sipUri, Logger.scrubID(mParams.conversationId));
 
-                JsonMethodException_Base j2 = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
+                JsonMethodException_Base jmexb = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
                     "InvalidConversationException", 2,
                     "conversationId not found");
-                jsonRetStr = JsonUtil.serializeToJsonString(j2);
+                jsonRetStr = JsonUtil.serializeToJsonString(jmexb);
             }
             else
             {
@@ -652,10 +652,10 @@ namespace OCSConnector
                     mParams.sipUri, Logger.scrubID(mParams.conversationId) );
 
                 // send an exception if the conversation cannot be left
-                JsonMethodException_Base j2 = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
+                JsonMethodException_Base jmexb = new JsonMethodException_Base(mParams.sipUri, mParams.reqId,
                     "InvalidConversationException", 2,
                     "conversationId not found");
-                jsonRetStr = JsonUtil.serializeToJsonString(j2);
+                jsonRetStr = JsonUtil.serializeToJsonString(jmexb);
             }
             else
             {

@@ -76,7 +76,7 @@ namespace OCSConnector
         private const int ENDPOINT_ERROR_AUTHENTICATION_UNCHALLENGE_SERV = 16;
         private const int ENDPOINT_TIMED_OUT = 20;
         private const int ENDPOINT_ERROR_ALREADY_LOGGED_IN = 21;
-        private const int ENDPOINT_ERROR_REAL_TIME_EXECPTION = 30;
+        private const int ENDPOINT_ERROR_REAL_TIME_EXCEPTION = 30;
         private const int ENDPOINT_ERROR_INVALID_OPERATION = 40;
         private const int ENDPOINT_ERROR_OPERATION_FAILURE = 60;
         private const int ENDPOINT_ERROR_REGISTER_FAILURE = 70;
@@ -552,15 +552,15 @@ namespace OCSConnector
                         // for communications (71).
                         if (properties.Contains("msRTCSIP-PrimaryUserAddress"))
                         {
-                            string sipController = properties["msRTCSIP-PrimaryUserAddress"].Value.ToString();
-                            Logger.logDebug(MethodBase.GetCurrentMethod(), "msRTCSIP-PrimaryUserAddress: " + sipController);
+                            string primaryUserAddress = properties["msRTCSIP-PrimaryUserAddress"].Value.ToString();
+                            Logger.logDebug(MethodBase.GetCurrentMethod(), "msRTCSIP-PrimaryUserAddress: " + primaryUserAddress);
 
                             
                             // The client-supplied SIP URI must equal the directory's primary
                             // address, ignoring case. The LDAP filter already required this for
                             // the first two searches, but the resource-forest search matches by
                             // SID only, so this check is what ties that path to the requested URI.
-                            if (String.Compare(jmpCredentials.sipUri, sipController, true) == 0)
+                            if (String.Compare(jmpCredentials.sipUri, primaryUserAddress, true) == 0)
                             {
                                 // Check to see if we are already logged-in, and logout if that's the case
                                 if (RtcRequestHandler.Instance.getCachedUserEndpoint(jmpCredentials.sipUri) != null)
@@ -715,11 +715,11 @@ namespace OCSConnector
                         {
                             Logger.logDev(MethodBase.GetCurrentMethod(), "The search for SAMAccountName=" + jmpCredentials.userName + " resulted in " + src.Count + " matches" );
 
-                            Forest forest2 = Forest.GetCurrentForest();
+                            Forest resourceForest = Forest.GetCurrentForest();
 
-                            Logger.logDebug(MethodBase.GetCurrentMethod(), "Attempting to search within the resource forest: " + forest2.Name);
+                            Logger.logDebug(MethodBase.GetCurrentMethod(), "Attempting to search within the resource forest: " + resourceForest.Name);
 
-                            gc = forest2.FindGlobalCatalog();
+                            gc = resourceForest.FindGlobalCatalog();
                             ds = gc.GetDirectorySearcher();
 
                             Logger.logDebug(MethodBase.GetCurrentMethod(), "Using global catalog: " + gc.Name);
@@ -906,7 +906,7 @@ namespace OCSConnector
                 LocalOwnerPresence lop = uep.LocalOwnerPresence;
                 // All three LocalOwnerPresence handlers are attached before BeginSubscribe, so the
                 // first notifications after subscribing are delivered.
-                lop.CategoryNotificationReceived += new EventHandler<Microsoft.Rtc.Collaboration.Presence.CategoryNotificationEventArgs>(LocalOwnerPresence_CategoryNotificationReceived2);
+                lop.CategoryNotificationReceived += new EventHandler<Microsoft.Rtc.Collaboration.Presence.CategoryNotificationEventArgs>(LocalOwnerPresence_CategoryNotificationReceived);
                 lop.ContainerNotificationReceived += new EventHandler<Microsoft.Rtc.Collaboration.Presence.ContainerNotificationEventArgs>(LocalOwnerPresence_ContainerNotificationReceived);
                 lop.SubscriberNotificationReceived += new EventHandler<Microsoft.Rtc.Collaboration.Presence.SubscriberNotificationEventArgs>(LocalOwnerPresence_SubscriberNotificationReceived);
                 // establishState is passed through so the subscribe callback can publish the
@@ -1049,7 +1049,7 @@ namespace OCSConnector
                 }
 
                 ex = ex_;
-                exErrCode = ENDPOINT_ERROR_REAL_TIME_EXECPTION;
+                exErrCode = ENDPOINT_ERROR_REAL_TIME_EXCEPTION;
             }
             catch (InvalidOperationException ex_)
             {
@@ -1088,7 +1088,7 @@ namespace OCSConnector
         /// Builds one selfPresence event from the owner's own published categories: user state and
         /// activity, most-recently-active flag, display name, and personal and out-of-office notes.
         /// </summary>
-        private void LocalOwnerPresence_CategoryNotificationReceived2(object sender, Microsoft.Rtc.Collaboration.Presence.CategoryNotificationEventArgs e)
+        private void LocalOwnerPresence_CategoryNotificationReceived(object sender, Microsoft.Rtc.Collaboration.Presence.CategoryNotificationEventArgs e)
         {
             LocalOwnerPresence lop = sender as LocalOwnerPresence;
 
@@ -1432,8 +1432,8 @@ namespace OCSConnector
 
             }
 
-            string temp = jc.serializeToJsonString();
-            UcmaProxy.eventChannel.Write(temp);
+            string jcString = jc.serializeToJsonString();
+            UcmaProxy.eventChannel.Write(jcString);
 
             StatisticReporter.Instance.incrementStatistic(Statistics.PRESENCE_NOTIF);
         }
@@ -1449,7 +1449,7 @@ namespace OCSConnector
             {
                 LocalOwnerPresence lop = sender as LocalOwnerPresence;
 
-                JsonEvent_subscribers jc = new JsonEvent_subscribers(lop.SubscriberEndpoint.OwnerUri);
+                JsonEvent_subscribers js = new JsonEvent_subscribers(lop.SubscriberEndpoint.OwnerUri);
                 foreach (Subscriber subscriber in e.WatcherList)
                 {
                     if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
@@ -1457,11 +1457,11 @@ namespace OCSConnector
 
                     // subscriber.Id is sent as the contact URI, together with whether the owner
                     // has acknowledged the watcher.
-                    jc.subscribers.Add(new JsonEvent_subscribers.Subscriber(subscriber.Id, subscriber.IsAcknowledged));
+                    js.subscribers.Add(new JsonEvent_subscribers.Subscriber(subscriber.Id, subscriber.IsAcknowledged));
                 }
 
-                string temp = jc.serializeToJsonString();
-                UcmaProxy.eventChannel.Write(temp);
+                string jsString = js.serializeToJsonString();
+                UcmaProxy.eventChannel.Write(jsString);
             }
         }
 
@@ -1893,8 +1893,8 @@ namespace OCSConnector
                             Logger.logDev(MethodBase.GetCurrentMethod(), "{0} local endpoint userStateAvailability: {1}", uri, jsp.userStateAvailability);
 
 
-                        string temp = jsp.serializeToJsonString();
-                        UcmaProxy.eventChannel.Write(temp);
+                        string jspString = jsp.serializeToJsonString();
+                        UcmaProxy.eventChannel.Write(jspString);
 
                         // Only the first state category per presentity is reported, even if
                         // deserialization of later ones would succeed.
@@ -2287,19 +2287,19 @@ namespace OCSConnector
                             user.workPhone = pd.WorkPhone;
                     }
 
-                    String temp = "";
+                    String sourceNetwork = "";
                     // Unknown is sent as "none". Any source network not listed here is sent as "".
                     if (subscriberNotification.SourceNetwork == SourceNetwork.Unknown)
-                        temp = "none";
+                        sourceNetwork = "none";
                     else if (subscriberNotification.SourceNetwork == SourceNetwork.Domain)
-                        temp = "Domain";
+                        sourceNetwork = "Domain";
                     else if (subscriberNotification.SourceNetwork == SourceNetwork.Federated)
-                        temp = "Federated";
+                        sourceNetwork = "Federated";
                     else if (subscriberNotification.SourceNetwork == SourceNetwork.PublicCloud)
-                        temp = "PublicCloud";
+                        sourceNetwork = "PublicCloud";
                     else if (subscriberNotification.SourceNetwork == SourceNetwork.SameEnterprise)
-                        temp = "SameEnterprise";
-                    user.sourceNetwork = temp;
+                        sourceNetwork = "SameEnterprise";
+                    user.sourceNetwork = sourceNetwork;
 
                     if (subscriberNotification.PresenceData != null)
                         user.iconUri = subscriberNotification.PresenceData.IconUri;
@@ -2309,8 +2309,8 @@ namespace OCSConnector
                     jup.users.Add(user);
                 }
 
-                String temp2 = jup.serializeToJsonString();
-                UcmaProxy.eventChannel.Write(temp2);
+                String jupString = jup.serializeToJsonString();
+                UcmaProxy.eventChannel.Write(jupString);
             }
         }
 

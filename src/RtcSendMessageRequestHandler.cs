@@ -135,30 +135,30 @@ namespace OCSConnector
 			Logger.logDev(MethodInfo.GetCurrentMethod(), "Received request to send message with parameters sipUri={0}, reqId={1}, recipients={2}, conversationId={3}, message={4}",
 				iJson.sipUri, iJson.reqId, RtcRequestHandler.formatForConsoleWrite(iJson.recipients), Logger.scrubID(iJson.conversationId), Logger.scrubMsg(iJson.message));
 
-			string eventString;
+			string returnValueJson;
 			string newConversationId;
 			// An empty or null sender is rejected with a NotSupportedException payload instead of
 			// being sent, since events are mapped back to the client by sipUri.
 			if ((iJson.sipUri == null) || (iJson.sipUri.Equals("")))
 			{       // no empty sender sip URI allowed... interferes with mapping
 				JsonMethodException_Base oJson = new JsonMethodException_Base(iJson.sipUri, iJson.reqId, "NotSupportedException", (int)TargetThread.MAIN, "sipUri is null; broadcast not supported");
-				eventString = JsonUtil.serializeToJsonString(oJson);
+				returnValueJson = JsonUtil.serializeToJsonString(oJson);
 			}
 			else
 			{
 				// The reply holds the new conversation id, or "" when an existing conversation was
 				// used or no new one was made, so the client keeps its own id in that case.
-				ucmaSendMessage2(iJson.sipUri, iJson.reqId, iJson.recipients, iJson.message, iJson.conversationId, out newConversationId);
+				ucmaSendMessage(iJson.sipUri, iJson.reqId, iJson.recipients, iJson.message, iJson.conversationId, out newConversationId);
 				JsonMethodReturnValue_sendMessage oJson = new JsonMethodReturnValue_sendMessage(iJson.sipUri, iJson.reqId, newConversationId);
-				eventString = JsonUtil.serializeToJsonString(oJson);
+				returnValueJson = JsonUtil.serializeToJsonString(oJson);
 			}
-			return eventString;
+			return returnValueJson;
 		}
 
 		//
 		// ucma methods
 		//
-		public void ucmaSendMessage2(string sipUri, int reqId, string[] recipients, string msg, string conversationId, out string newConversationId) {
+		public void ucmaSendMessage(string sipUri, int reqId, string[] recipients, string msg, string conversationId, out string newConversationId) {
 			// "" is the value returned whenever no new conversation is created.
 			newConversationId = "";
 			// A null conversationId starts a new conversation; any other value, even "", is looked
@@ -342,7 +342,7 @@ namespace OCSConnector
 			JsonMethodParams_notifyComposing iJson = (JsonMethodParams_notifyComposing)JsonUtil.deserializeFromJsonString(jsonParams, typeof(JsonMethodParams_notifyComposing));
 			Logger.logDev(MethodInfo.GetCurrentMethod(), "Received request to notify composing with parameters sipUri={0}, reqId={1}, conversationId={2}, typing={3}", iJson.sipUri, iJson.reqId, Logger.scrubID(iJson.conversationId), iJson.typing);
 			JsonMethodReturnValue_Normal oJson = new JsonMethodReturnValue_Normal(iJson.sipUri, iJson.reqId);
-			string eventString = JsonUtil.serializeToJsonString(oJson);
+			string returnValueJson = JsonUtil.serializeToJsonString(oJson);
 
 			// Return value unused; only the call is kept.
 			RtcRequestHandler.Instance.getCachedUserEndpoint(iJson.sipUri);
@@ -351,7 +351,7 @@ namespace OCSConnector
 			{
 				Logger.logWarning(MethodInfo.GetCurrentMethod(), "Notify composing call for {0} failed because conversation {1} could not be found", iJson.sipUri, Logger.scrubID(iJson.conversationId));
 				JsonMethodException_Base jsonException = new JsonMethodException_Base(iJson.sipUri, iJson.reqId, "InvalidConversationException", (int)TargetThread.MAIN, "conversationId not found");
-				eventString = JsonUtil.serializeToJsonString(jsonException);
+				returnValueJson = JsonUtil.serializeToJsonString(jsonException);
 			}
 			else
 			{
@@ -368,7 +368,7 @@ namespace OCSConnector
 				}
 			}
 
-			return eventString;
+			return returnValueJson;
 		}
 
 	}

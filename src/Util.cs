@@ -9,14 +9,14 @@ namespace OCSConnector {
         {
             bool result = false;
 			bool versionMatched = false;		//versionMatched means the specified subtype from installation maches the OCS backend version
-			string what = "an unknown version of Communications Server";		//what means the connected OCS backend version
+			string serverVersion = "an unknown version of Communications Server";
             foreach (SignalingHeader header in responseData.SignalingHeaders)
             {
                 if ("SERVER".Equals(header.Name.ToUpper()))
                 {
                     if (header.GetValue().Contains("RTC/3.0"))
                     {
-                        what = "OCS 2007 (R1)";
+                        serverVersion = "OCS 2007 (R1)";
                         if (UcmaProxy.property_imsubtype == subType.OCS_2007_R1)
                         {
                             versionMatched = true;
@@ -24,7 +24,7 @@ namespace OCSConnector {
                     }
                     else if (header.GetValue().Contains("RTC/3.5"))
                     {
-                        what = "OCS 2007 R2";
+                        serverVersion = "OCS 2007 R2";
                         result = true;
 						if (UcmaProxy.property_imsubtype == subType.OCS_2007_R2)
 						{
@@ -33,7 +33,7 @@ namespace OCSConnector {
                     }
 					else if (header.GetValue().Contains("RTC/4.0"))
 					{
-						what = "OCS 2010";
+						serverVersion = "OCS 2010";
 						result = true;
 						if (UcmaProxy.property_imsubtype == subType.MS_LYNC_2010)
 						{
@@ -42,7 +42,7 @@ namespace OCSConnector {
 					}
 					else if (header.GetValue().Contains("RTC/5.0"))
 					{
-						what = "Lync 2013";
+						serverVersion = "Lync 2013";
 						result = true;
 						if (UcmaProxy.property_imsubtype == subType.MS_LYNC_2013)
 						{
@@ -51,7 +51,7 @@ namespace OCSConnector {
 					}
                     else if (header.GetValue().Contains("RTC/2.0"))
                     {
-                        what = "LCS 2005";
+                        serverVersion = "LCS 2005";
 						if (UcmaProxy.property_imsubtype == subType.LCS_2005)
 						{
 							versionMatched = true;
@@ -66,11 +66,11 @@ namespace OCSConnector {
 			}
 			if (result == true)		//if connected to a supported backend version
 			{
-			Logger.logDev(MethodBase.GetCurrentMethod(), UcmaProxy.property_imdisplayname + " OCSConnector" + " is connected to " + what);
+			Logger.logDev(MethodBase.GetCurrentMethod(), UcmaProxy.property_imdisplayname + " OCSConnector" + " is connected to " + serverVersion);
 			}
 			else
 			{
-				Logger.logError(MethodBase.GetCurrentMethod(), UcmaProxy.property_imdisplayname + " OCSConnector" + " is connected to " + what + " and is not supported");
+				Logger.logError(MethodBase.GetCurrentMethod(), UcmaProxy.property_imdisplayname + " OCSConnector" + " is connected to " + serverVersion + " and is not supported");
 			}
             return result;
         }
