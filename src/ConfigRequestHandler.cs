@@ -324,9 +324,7 @@ namespace OCSConnector
 
             // Return value
             JsonMethodReturnValue_configureLog methodReturnValue = new JsonMethodReturnValue_configureLog();
-            string jsonReturnValue = JsonUtil.serializeToJsonString(methodReturnValue);
-
-            return jsonReturnValue;
+            return JsonUtil.serializeToJsonString(methodReturnValue);
             }
              
         /// <summary>

@@ -20,9 +20,7 @@ namespace OCSConnector
         {
             MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(jsonText));
             DataContractJsonSerializer ser = new DataContractJsonSerializer(targetObjectType);
-            Object obj = ser.ReadObject(stream);
-
-            return obj;
+            return ser.ReadObject(stream);
         }
 
         /// <summary>

@@ -937,8 +937,7 @@ namespace OCSConnector
         internal static void logMsgLocally(string msg)
         {
             if (standaloneLaunch) {
-                DateTime dt = System.DateTime.Now;
-                Console.WriteLine(dt.ToString(DATE_FORMAT) + msg);
+                Console.WriteLine(DateTime.Now.ToString(DATE_FORMAT) + msg);
             } else {
                 Console.WriteLine("[OCSC] " + msg + " - " + DateTime.Now.ToString(DATE_FORMAT));
             }

@@ -53,7 +53,7 @@ namespace OCSConnector
         {
             // During shutdown or logout no events are sent, so the client gets no callState for
             // calls torn down as part of that teardown.
-            if (RtcShutdownHandler.Instance.isShuttingDown() || ((ExtUserEndpoint)(object)conversation.Endpoint).isLoggingOut()) return;
+            if (RtcShutdownHandler.Instance.isShuttingDown() || ((ExtUserEndpoint)conversation.Endpoint).isLoggingOut()) return;
             InstantMessagingCall instantMessagingCall = sender as InstantMessagingCall;
 
             string sipUriFrom = instantMessagingCall.Conversation.Endpoint.OwnerUri;

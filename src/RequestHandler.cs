@@ -8,8 +8,6 @@ namespace OCSConnector
     using System.Collections.ObjectModel;
     using System.Runtime.Serialization.Json;
     using Microsoft.Rtc.Collaboration;
-    using OCSConnector;
-	using System.Runtime.Serialization.Json;
     using OCSConnector.Properties;
 
    
@@ -434,7 +432,7 @@ namespace OCSConnector
                 {
                     try
                     {
-                     ((LocalEndpoint)(ExtUserEndpoint)dictionaryEntry.Value).BeginTerminate(releaseCachedUserEndpointCompleted, ((ExtUserEndpoint)dictionaryEntry.Value));
+                     ((ExtUserEndpoint)dictionaryEntry.Value).BeginTerminate(releaseCachedUserEndpointCompleted, dictionaryEntry.Value);
                     }
                     catch (Exception)
                     {
@@ -455,7 +453,7 @@ namespace OCSConnector
         {
             try
             {
-               ((LocalEndpoint)(ExtUserEndpoint)result.AsyncState).EndTerminate(result);
+               ((ExtUserEndpoint)result.AsyncState).EndTerminate(result);
             }
             catch (Exception)
             {

@@ -257,8 +257,7 @@ namespace OCSConnector
             LocalEndpoint endpoint = result.AsyncState as LocalEndpoint;
             try
             {
-                RemotePresence remotePresence = endpoint.RemotePresence;
-                remotePresence.EndRemoveTarget(result);
+                endpoint.RemotePresence.EndRemoveTarget(result);
                 if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Remove subscription to remote user presence completed for {0}: ", endpoint.OwnerUri);
             }
@@ -274,8 +273,7 @@ namespace OCSConnector
             LocalEndpoint endpoint = result.AsyncState as LocalEndpoint;
             try
             {
-                RemotePresence remotePresence = endpoint.RemotePresence;
-                remotePresence.EndAddTargets(result);
+                endpoint.RemotePresence.EndAddTargets(result);
                 if (Logger.logLevel >= Logger.DEVELOPER_DEBUG_LEVEL)
                     Logger.logDev(MethodBase.GetCurrentMethod(), "Subscribe to remote user presence completed for {0}: ", endpoint.OwnerUri);
             }

@@ -975,8 +975,7 @@ namespace OCSConnector
                 exErrCode = ENDPOINT_ERROR_REGISTER_FAILURE;
                 // Diagnostic code 4005 is reported to the client as REGISTER_USER_NOT_ENABLED
                 // (71). Any other registration failure stays REGISTER_FAILURE (70).
-                int err = ex_.DiagnosticInformation.ErrorCode;
-                if (err == 4005)
+                if (ex_.DiagnosticInformation.ErrorCode == 4005)
                     exErrCode = ENDPOINT_ERROR_REGISTER_USER_NOT_ENABLED;
             }
             catch (AuthenticationException ex_)
@@ -995,7 +994,7 @@ namespace OCSConnector
                 // (10).
                 exErrCode = ENDPOINT_ERROR_AUTHENTICATION_NO_AUTHORITY;
 
-                switch ((AuthenticationFailureReason)ex_.FailureReason)
+                switch (ex_.FailureReason)
                 {
                     case AuthenticationFailureReason.AuthenticationSchemeDisabled:
                         exErrCode = ENDPOINT_ERROR_AUTHENTICATION_NO_AUTHORITY;
@@ -2019,8 +2018,7 @@ namespace OCSConnector
                                 // type it stays null.
                                 if (md is aggregateState)
                                 {
-                                    aggregateState as_ = md as aggregateState;
-                                    locationStr = as_.endpointLocation;
+                                    locationStr = (md as aggregateState).endpointLocation;
                                     // Both custom location names are compared ignoring case and
                                     // renamed. Any other non-empty location is passed through as
                                     // it is.

@@ -169,7 +169,7 @@ namespace OCSConnector
 				conversationSettings.Priority = "Normal";
 				conversationSettings.Subject = "";
 
-				Conversation conversation = new Conversation((LocalEndpoint) RtcRequestHandler.Instance.getCachedUserEndpoint(sipUri), conversationSettings);
+				Conversation conversation = new Conversation(RtcRequestHandler.Instance.getCachedUserEndpoint(sipUri), conversationSettings);
 				InstantMessagingCall instantMessagingCall = new InstantMessagingCall(conversation);
 
 				OcscConversation ocscConversation = new OcscConversation(conversation, instantMessagingCall);
