@@ -120,7 +120,7 @@ internal class MasterSlaveHandler {
 
     /// <summary>
     /// backchannel to JBOSS
-    ///       public method called via ReflectionPatters with json format parameter
+    ///       public method called via reflection with json format parameter
     /// </summary>
     /// <param name="jsonParams">empty json object</param>
     /// <returns>json object indicating success</returns>

@@ -114,7 +114,7 @@ namespace OCSConnector
         }
 
         /**
-         * This method is called async from the RtcOperationCompletionAnalyzer as soon all conversations terminated completing
+         * This method is called async from RtcRequestHandler.releaseAllOcscConversations as soon all conversations terminated completing
          */
         public void releaseAllOcscConversationsDone()
         {
@@ -127,7 +127,7 @@ namespace OCSConnector
         }
 
         /**
-        * This method is called async from the RtcOperationCompletionAnalyzer as soon all user endpoints terminated completing
+        * This method is called async from RtcRequestHandler.releaseAllUserEndpoints as soon all user endpoints terminated completing
         */
         public void releaseAllUserEndpointsDone()
         {

@@ -35,7 +35,7 @@ namespace OCSConnector
             pipeThread.IsBackground = true;
             pipeThread.Name = "Pipe Thread " + fullPipeName;
 
-            // spin up the thread that listens for MONITOR_MODALITY_INSTANT_MESSAGE message (or in the case of an instant message, respond to a method)
+            // spin up the thread that listens for requests and responds to each method
             pipeThread.Start();
 
 
@@ -89,7 +89,7 @@ namespace OCSConnector
 
                     emptyCount = 0;
 
-                    // put the request in the QueueController, which will update the appropriate queue, and parse it through a (synchronizing) processor if it's a method
+                    // hand the request to the request handler, which invokes the method it names
                     String responseJson = requestHandler.HandleRequest(requestJson);
 
                     // return the response
